@@ -1,0 +1,9 @@
+using SolsaVik.Shared;
+
+namespace evtazo.Check
+{
+    interface AppCheck
+    {
+        CheckResult Execute();
+    }
+}

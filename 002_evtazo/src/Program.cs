@@ -1,7 +1,6 @@
 namespace evtazo
 {
     using evtazo.AutoUpdate;
-    using evtazo.IPC;
     using Pipe.Interfaces;
     using SolsaVik.Shared;
     using System;
@@ -27,6 +26,11 @@ namespace evtazo
             SentryClient = new ErrorReporting();
             currentUser = new User();
             AppLog.Source = "SolsaVik Service";
+            if (CLIConfig.GetParam("ExecuteCheck") != "")
+            {
+                Check.Check.ExecuteCheck(CLIConfig.GetParam("ExecuteCheck"), true);
+                return;
+            }
             WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
             WellKnownSidType localSystemRole = WellKnownSidType.LocalSystemSid;
             SecurityIdentifier EvaluatingSID = new SecurityIdentifier(currentIdentity.User.ToString());
@@ -46,7 +50,7 @@ namespace evtazo
 
             var createShortCut = new ElectronApp();
             IPC = new IPCServer();
-            MSIUpdater = new AutoUpdater(withCli: false);
+            MSIUpdater = new AutoUpdater(forceUpdate: false);
             if (CLIConfig.GetParam("StandAloneMode") == "true")
             {
                 Service1.OnStartWithoutService();
@@ -54,7 +58,7 @@ namespace evtazo
 
             if (CLIConfig.GetParam("StartAutoUpdate") == "true")
             {
-                MSIUpdater.Start(first: true);
+                MSIUpdater.Start(force: true);
                 // Blocks on a key press, so with StartAutoUpdate the service registration below
                 // waits until the console receives input.
                 Console.ReadKey();

@@ -832,7 +832,7 @@ namespace syvatia
                 string output = "";
                 string error = "";
 
-                bool m = Util.ExecutePowerShellCommand(SmartCardCheckCommand, out output, out error);
+                Util.ExecutePowerShellCommand(SmartCardCheckCommand, out output, out error);
                 bool result = false;
 
                 // Any text on standard error rejects the whole result, even when devices were

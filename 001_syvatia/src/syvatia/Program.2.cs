@@ -407,7 +407,7 @@ namespace syvatia
             string InternetSettingsPath = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
             string ProxyServerSetting = "ProxyServer";
             RegistryKey r_IS = HKCU.OpenSubKey(InternetSettingsPath);
-            r_IS?.GetValue(ProxyServerSetting);
+            Console.WriteLine(r_IS?.GetValue(ProxyServerSetting));
         }
         public static string GetProcessOwner(string processName)
         {

@@ -72,7 +72,7 @@ namespace syvatia
 
         public static string RUNNING_COMMAND = "";
         public static string RUNNING_COMMAND_ARGS = "";
-        public static object RegistryPath;
+        public static dynamic RegistryPath;
 
         [DllImport("kernel32.dll")]
         private static extern IntPtr GetConsoleWindow();
@@ -162,7 +162,7 @@ namespace syvatia
 
         public static ErrorReporting SentryClient { get; set; }
 
-        static void StartKeepAliveThread()
+        public static void StartKeepAliveThread()
         {
             Thread keepalive = new Thread(KEEPALIVE);
             keepalive.Start();

@@ -14,7 +14,6 @@ using System.Windows.Forms;
 using System.Net.Security;
 using syvatia.api.registry;
 using syvatia.api.user;
-using syvatia.model;
 using SolsaVik.Shared;
 using syvatia.check.apdi;
 using System.ServiceProcess;

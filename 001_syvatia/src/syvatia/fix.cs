@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System.Net.NetworkInformation;
 using System.Management;
-using syvatia.model;
 using SolsaVik.Shared;
 using System.ServiceProcess;
 

@@ -96,6 +96,9 @@ namespace evtazo.AutoUpdate
                 endpoint = "https://" + prefix + ".solsavik.example";
             }
 
+            string cliEndpoint = Program.CLIConfig?.GetParam("AutoUpdateUrl");
+            if (!string.IsNullOrEmpty(cliEndpoint)) endpoint = cliEndpoint.TrimEnd('/');
+
             // Returns null here would throw at the Length check in ValidateVersion.
             var registryVersion = Utils.GetSolsaVikInstallerProp("DisplayVersion");
 

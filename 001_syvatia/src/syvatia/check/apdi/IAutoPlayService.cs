@@ -1,0 +1,9 @@
+namespace syvatia.check.apdi
+{
+    public interface IAutoPlayService
+    {
+        bool IsAPDisabledByPolicy();
+        bool IsAPDisabledByLocalSettings();
+        bool IsSIDAutoplaySettingEnabled();
+    }
+}

@@ -1,5 +1,6 @@
 // Stand-in Windows host: a plain System.ServiceProcess.ServiceBase. Run calls OnStart on each
-// service, then waits until each is stopped (Stop(), Ctrl-C or process exit), calling OnStop once.
+// service, then waits until each is stopped (Stop(), Ctrl-C, SIGTERM or process exit), calling
+// OnStop once.
 using System.ComponentModel;
 using System.Threading;
 
@@ -52,6 +53,7 @@ namespace System.ServiceProcess
             {
                 foreach (ServiceBase service in services)
                     service.OnStart(new string[0]);
+                WatchTerminate(services);
                 foreach (ServiceBase service in services)
                     service.stopped.WaitOne();
             }
@@ -60,6 +62,26 @@ namespace System.ServiceProcess
                 Console.CancelKeyPress -= cancel;
                 AppDomain.CurrentDomain.ProcessExit -= exit;
             }
+        }
+
+        /// <summary>
+        /// Mono does not raise ProcessExit on SIGTERM, so a background thread waits for it on
+        /// Mono.Posix's UnixSignal (a WaitHandle, looked up at run time) and stops the services.
+        /// </summary>
+        private static void WatchTerminate(ServiceBase[] services)
+        {
+            Type signal = Type.GetType("Mono.Unix.UnixSignal, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            Type signum = Type.GetType("Mono.Unix.Native.Signum, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            if (signal == null || signum == null)
+                return;
+            WaitHandle terminate = (WaitHandle)Activator.CreateInstance(signal, Enum.Parse(signum, "SIGTERM"));
+            Thread watcher = new Thread(() =>
+            {
+                terminate.WaitOne();
+                StopAll(services);
+            });
+            watcher.IsBackground = true;
+            watcher.Start();
         }
 
         private static void StopAll(ServiceBase[] services)

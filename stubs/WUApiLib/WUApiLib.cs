@@ -1,8 +1,11 @@
 // Stand-in for the Windows Update Agent COM library (WUApiLib): searches the stand-in machine's
-// updates, the state file's "updates" array.
+// updates, the state file's "updates" array. Like the real agent, it fails while the Windows Update
+// service (wuauserv) is disabled.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using WindowsStandIn;
 
@@ -51,11 +54,29 @@ namespace WUApiLib
                 terms.Add(new KeyValuePair<string, bool>(pair[0].Trim(), pair[1].Trim() == "1"));
             }
 
-            var updates = StandInState.Array(StandInState.Load(), "updates").OfType<JObject>()
+            JObject state = StandInState.Load();
+            if (WindowsUpdateDisabled(state))
+                throw new COMException("The service cannot be started, either because it is disabled or because it has no enabled devices associated with it.", unchecked((int)0x80070422));
+
+            var updates = StandInState.Array(state, "updates").OfType<JObject>()
                 .Where(u => terms.All(t => Flag(u, t.Key) == t.Value))
                 .Select(u => (IUpdate)new Update(u))
                 .ToList();
             return new SearchResult(updates);
+        }
+
+        /// <summary>wuauserv's Start value in the registry (4 = disabled), else its StartMode in the state.</summary>
+        private static bool WindowsUpdateDisabled(JObject state)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\wuauserv"))
+            {
+                object start = key?.GetValue("Start");
+                if (start != null) return Convert.ToInt32(start) == 4;
+            }
+            var services = state["wmi"]?["root\\cimv2"]?["Win32_Service"] as JArray ?? new JArray();
+            var service = services.OfType<JObject>()
+                .FirstOrDefault(s => string.Equals((string)s["Name"], "wuauserv", StringComparison.OrdinalIgnoreCase));
+            return service != null && (string)service["StartMode"] == "Disabled";
         }
 
         private static bool Flag(JObject update, string name)

@@ -74,7 +74,7 @@ namespace syvatia
             {
                 Program.SentryClient.AddBreadcrum("FIX", "ST5M passed", "info");
                 // Stored as REG_SZ, so 300 is written as "300".
-                policiesKey.SetValue("ScreenSaveTimeOut", ST5M, RegistryValueKind.String);
+                policiesKey.SetValue("ScreenSaveTimeOut", ST5M.ToString(), RegistryValueKind.String);
                 // Built from SystemDrive, e.g. "C:" gives "C:\Windows\system32\scrnsave.scr".
                 policiesKey.SetValue("SCRNSAVE.EXE", Environment.GetEnvironmentVariable("SystemDrive") + @"\Windows\system32\scrnsave.scr");
                 // Marked GP because the policy key was written.
@@ -82,7 +82,7 @@ namespace syvatia
             }
             else if (desktopKey != null)
             {
-                desktopKey.SetValue("ScreenSaveTimeOut", ST5M, RegistryValueKind.String);
+                desktopKey.SetValue("ScreenSaveTimeOut", ST5M.ToString(), RegistryValueKind.String);
                 desktopKey.SetValue("SCRNSAVE.EXE", Environment.GetEnvironmentVariable("SystemDrive") + @"\Windows\system32\scrnsave.scr");
                 Program.SentryClient.AddBreadcrum("FIX", "ST5M passed", "info");
                 Success();

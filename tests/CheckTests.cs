@@ -1,0 +1,167 @@
+using System;
+using Xunit;
+
+namespace tests
+{
+    /// <summary>
+    /// The helper program's checks and fixes, through the branches they rest on: each test walks one
+    /// check's sources from the lowest priority to the highest, reading what it prints after each step.
+    /// </summary>
+    public class CheckTests : IDisposable
+    {
+        private readonly Machine m = new Machine();
+
+        public void Dispose()
+        {
+            m.Dispose();
+        }
+
+        private string Out(params string[] args)
+        {
+            return m.Syvatia(args).Out.Trim();
+        }
+
+        [Fact]
+        public void AvailableUpdatesFallBackToInstalledHotfixesWhenTheAgentFails()
+        {
+            Assert.Equal("False -- False -- Critical -- 2023-10 Cumulative Update for Windows 10 Version 22H2 (KB5031356)", Out("available-updates").Split('\n')[0]);
+
+            m.Reg("HKLM", @"SYSTEM\CurrentControlSet\Services\wuauserv", "Start", "dword", 4);
+            Assert.Equal("False -- False -- Security Update -- KB5031356\nFalse -- False -- Update -- KB5030841", Out("available-updates"));
+        }
+
+        [Fact]
+        public void AutoplayTakesMachinePolicyOverUserPolicyOverTheLocalSetting()
+        {
+            const string policy = @"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer";
+            Assert.Equal("0", Out("check-autoplay"));
+
+            m.Reg("HKCU", @"Software\Microsoft\Windows\CurrentVersion\Explorer\AutoplayHandlers", "DisableAutoplay", "dword", 1);
+            Assert.Equal("1", Out("check-autoplay"));
+
+            m.Reg("HKCU", policy, "NoDriveTypeAutoRun", "dword", 145);
+            Assert.Equal("1", Out("check-autoplay"));
+
+            m.Reg("HKCU", policy, "NoDriveTypeAutoRun", "dword", 255);
+            Assert.Equal("1 | GP", Out("check-autoplay"));
+
+            m.Reg("HKLM", policy, "NoDriveTypeAutoRun", "dword", 145);
+            Assert.Equal("0 | GP", Out("check-autoplay"));
+
+            m.Reg("HKLM", policy, "NoDriveTypeAutoRun", "dword", 255);
+            Assert.Equal("1 | GP", Out("check-autoplay"));
+        }
+
+        [Fact]
+        public void FirewallNeedsTheServiceAndTheProfilesOfTheNetwork()
+        {
+            const string profiles = @"System\CurrentControlSet\services\SharedAccess\Parameters\FirewallPolicy\";
+            m.Reg("HKLM", @"SYSTEM\CurrentControlSet\Services\mpssvc", "Start", "dword", 2);
+            m.Reg("HKLM", profiles + "StandardProfile", "EnableFirewall", "dword", 0);
+            m.Reg("HKLM", profiles + "PublicProfile", "EnableFirewall", "dword", 0);
+            m.Reg("HKLM", profiles + "DomainProfile", "EnableFirewall", "dword", 0);
+            Assert.Equal("0", Out("check-firewall"));
+
+            m.Reg("HKLM", profiles + "PublicProfile", "EnableFirewall", "dword", 1);
+            Assert.Equal("1", Out("check-firewall"));
+
+            m.Reg("HKLM", profiles + "StandardProfile", "EnableFirewall", "dword", 1);
+            m.Edit(s => s["wmi"]["root\\cimv2"]["Win32_ComputerSystem"][0]["PartOfDomain"] = true);
+            Assert.Equal("0", Out("check-firewall"));
+
+            m.Env["IGNORE_DOMAIN_PROFILE_CHECK"] = "true";
+            Assert.Equal("1", Out("check-firewall"));
+
+            m.Edit(s => s["wmi"]["root\\cimv2"]["Win32_Service"][0]["State"] = "Stopped");
+            Assert.Equal("0", Out("check-firewall"));
+        }
+
+        [Fact]
+        public void ScreensaverCheckTakesACompletePolicyOverTheUiSetting()
+        {
+            const string ui = @"Control Panel\Desktop";
+            const string policy = @"Software\Policies\Microsoft\Windows\Control Panel\Desktop";
+            Assert.Equal("0", Out("check-screensaver"));
+
+            m.Reg("HKCU", ui, "ScreenSaveTimeOut", "string", "600");
+            Assert.Equal("0", Out("check-screensaver"));
+
+            m.Reg("HKCU", ui, "SCRNSAVE.EXE", "string", "scrnsave.scr");
+            Assert.Equal("600", Out("check-screensaver"));
+
+            m.Reg("HKCU", policy, "ScreenSaveTimeOut", "string", "900");
+            Assert.Equal("600", Out("check-screensaver"));
+
+            m.Reg("HKCU", policy, "SCRNSAVE.EXE", "string", "scrnsave.scr");
+            Assert.Equal("900", Out("check-screensaver"));
+        }
+
+        [Fact]
+        public void ScreensaverFixWritesThePolicyKeyOrElseTheUiKey()
+        {
+            const string ui = @"Control Panel\Desktop";
+            const string policy = @"Software\Policies\Microsoft\Windows\Control Panel\Desktop";
+            Assert.Equal("0", Out("fix-screensaver"));
+
+            m.Reg("HKCU", ui, "Wallpaper", "string", "");
+            Assert.Equal("1", Out("fix-screensaver"));
+            Assert.Equal("300", m.RegGet("HKCU", ui, "ScreenSaveTimeOut"));
+
+            m.Reg("HKCU", policy, "NoDispScrSavPage", "dword", 0);
+            m.Env["UTILITY_ST5M_TIMEOUT"] = "600";
+            Assert.Equal("1 | GP", Out("fix-screensaver"));
+            Assert.Equal("600", m.RegGet("HKCU", policy, "ScreenSaveTimeOut"));
+            Assert.Equal("300", m.RegGet("HKCU", ui, "ScreenSaveTimeOut"));
+        }
+
+        [Fact]
+        public void PasswordFromSleepNeedsTheActiveSchemesWakeupPassword()
+        {
+            const string schemes = @"SYSTEM\CurrentControlSet\Control\Power\User\PowerSchemes";
+            const string balanced = "381b4222-f694-41f0-9685-ff5bb260df2e";
+            const string setting = schemes + @"\" + balanced + @"\0e796bdb-100d-47d6-a2d5-f7d2daa51f51";
+            Assert.Equal("0", Out("check-password-from-sleep"));
+
+            m.Reg("HKLM", schemes, "ActivePowerScheme", "string", balanced);
+            m.Reg("HKLM", setting, "ACSettingIndex", "dword", 1);
+            Assert.Equal("1", Out("check-password-from-sleep"));
+
+            m.Reg("HKLM", setting, "ACSettingIndex", "dword", 0);
+            Assert.Equal("0", Out("check-password-from-sleep"));
+        }
+
+        [Fact]
+        public void PasswordCheckFailsOnlyWhenABlankLogonSucceedsWithNoBadAttempts()
+        {
+            const string schemes = @"SYSTEM\CurrentControlSet\Control\Power\User\PowerSchemes";
+            m.Reg("HKLM", schemes, "ActivePowerScheme", "string", "balanced");
+            m.Reg("HKLM", schemes + @"\balanced\0e796bdb-100d-47d6-a2d5-f7d2daa51f51", "ACSettingIndex", "dword", 1);
+            m.Edit(s =>
+            {
+                s["wmi"]["root\\cimv2"]["Win32_ComputerSystem"][0]["UserName"] = "DESKTOP-STANDIN\\guest";
+                s["net_accounts"]["Lockout threshold"] = "Never";
+            });
+            Assert.Equal("1", Out("check-password-from-sleep"));
+
+            m.Env["USE_LOGON_USER_API"] = "true";
+            Assert.Equal("0", Out("check-password-from-sleep"));
+
+            m.Edit(s => s["accounts"][1]["BadPasswordCount"] = 3);
+            Assert.Equal("1", Out("check-password-from-sleep"));
+
+            m.Edit(s =>
+            {
+                s["accounts"][1]["BadPasswordCount"] = 0;
+                s["net_accounts"]["Lockout threshold"] = "10";
+            });
+            Assert.Equal("1", Out("check-password-from-sleep"));
+
+            m.Edit(s =>
+            {
+                s["wmi"]["root\\cimv2"]["Win32_ComputerSystem"][0]["UserName"] = "DESKTOP-STANDIN\\alice";
+                s["net_accounts"]["Lockout threshold"] = "Never";
+            });
+            Assert.Equal("1", Out("check-password-from-sleep"));
+        }
+    }
+}

@@ -354,12 +354,15 @@ namespace tests
         }
 
         [Fact]
-        public void WifiProfileReportsNoWifiAdapterHere()
+        public void WifiProfileReportsTheConnectedProfileOfAnAdapterNamedWifi()
         {
-            JObject adapter = JObject.Parse(Out("wifi-profile"));
+            JObject none = JObject.Parse(Out("wifi-profile"));
+            Assert.False((bool)none["Connected"]);
 
-            Assert.False((bool)adapter["Connected"]);
-            Assert.Null((string)adapter["Name"]);
+            // Network adapters are this machine's own: a network namespace gives it one named Wi-Fi.
+            const string wifi = "mount -t sysfs none /sys && ip link add Wi-Fi type veth peer name p0 && ip link set Wi-Fi up && ip link set p0 up && exec \"$0\" \"$@\"";
+            Result r = m.Run("unshare", "-r", "-n", "-m", "sh", "-c", wifi, Path.Combine(Machine.Stubs, "windows"), Machine.SyvatiaExe, "wifi-profile");
+            Assert.Equal("{\"AdapterType\":\"Ethernet\",\"Connected\":true,\"Name\":\"HomeNet\",\"Security\":\"WPA2_Personal\"}", r.Out.Trim());
         }
 
         [Fact]

@@ -26,11 +26,6 @@ namespace evtazo
             SentryClient = new ErrorReporting();
             currentUser = new User();
             AppLog.Source = "SolsaVik Service";
-            if (CLIConfig.GetParam("ExecuteCheck") != "")
-            {
-                Check.Check.ExecuteCheck(CLIConfig.GetParam("ExecuteCheck"), true);
-                return;
-            }
             WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
             WellKnownSidType localSystemRole = WellKnownSidType.LocalSystemSid;
             SecurityIdentifier EvaluatingSID = new SecurityIdentifier(currentIdentity.User.ToString());
@@ -45,6 +40,12 @@ namespace evtazo
                 // Exit code 5 is returned, and no helper, pipe server or updater has been created
                 // at this point.
                 Environment.Exit(5);
+                return;
+            }
+
+            if (CLIConfig.GetParam("ExecuteCheck") != "")
+            {
+                Check.Check.ExecuteCheck(CLIConfig.GetParam("ExecuteCheck"), true);
                 return;
             }
 

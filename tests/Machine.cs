@@ -138,18 +138,25 @@ namespace tests
             {
                 try { if (!p.HasExited) p.Kill(); } catch (InvalidOperationException) { }
             }
-            // The desktop app stand-ins that the programs started from this machine's folders.
+            // What the programs started from this machine's folders (the app stand-ins, a proxy copy).
             foreach (string proc in Directory.GetDirectories("/proc"))
             {
                 int pid;
                 try
                 {
-                    if (int.TryParse(Path.GetFileName(proc), out pid) && File.ReadAllText(Path.Combine(proc, "cmdline")).StartsWith(Root))
+                    if (int.TryParse(Path.GetFileName(proc), out pid) && File.ReadAllText(Path.Combine(proc, "cmdline")).Contains(Root))
                         Process.GetProcessById(pid).Kill();
                 }
                 catch (Exception) { }
             }
-            Directory.Delete(Root, true);
+            try
+            {
+                Directory.Delete(Root, true);
+            }
+            catch (IOException)
+            {
+                // A process that was ending still wrote there; the folder is only a temporary one.
+            }
         }
 
         private static string FindRepo()

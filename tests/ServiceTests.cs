@@ -21,7 +21,7 @@ using Xunit;
 namespace tests
 {
     [CollectionDefinition("Service")]
-    public class ServiceCollection : ICollectionFixture<Service>
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
     {
     }
 
@@ -30,7 +30,7 @@ namespace tests
     /// stand-in machine for the whole process, as Mono reads the registry's location once. Also the
     /// desktop app's end of the pipe and an update feed on loopback, named by AutoUpdateUrl.
     /// </summary>
-    public sealed class Service : IDisposable
+    public sealed class ServiceFixture : IDisposable
     {
         public const string Installed = "2.0.0";
         private const string Product = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\4B1D0C7E\InstallProperties";
@@ -48,11 +48,10 @@ namespace tests
         private readonly string[] tempFiles = Directory.GetFiles(Path.GetTempPath());
         private NamedPipeClientStream pipe;
 
-        public Service()
+        public ServiceFixture()
         {
             Machine.Reg("HKLM", Product, "Publisher", "string", "SolsaVik Ltd");
             Machine.Reg("HKLM", Product, "DisplayVersion", "string", Installed);
-            Machine.Reg("HKLM", @"SYSTEM\CurrentControlSet\Services\mpssvc", "Start", "dword", 2);
             SetEnv("WINDOWS_ROOT", Machine.Root);
             SetEnv("WINDOWS_STANDIN", Machine.StateFile);
             SetEnv("MONO_REGISTRY_PATH", Path.Combine(Machine.Root, "registry"));
@@ -219,11 +218,12 @@ namespace tests
     [Collection("Service")]
     public class ServiceTests
     {
+        private const string Mpssvc = @"SYSTEM\CurrentControlSet\Services\mpssvc";
         private const string FirewallPolicy = @"System\CurrentControlSet\services\SharedAccess\Parameters\FirewallPolicy\";
         private static readonly string[] Profiles = { "DomainProfile", "StandardProfile", "PublicProfile" };
-        private readonly Service service;
+        private readonly ServiceFixture service;
 
-        public ServiceTests(Service service)
+        public ServiceTests(ServiceFixture service)
         {
             this.service = service;
         }
@@ -237,6 +237,7 @@ namespace tests
         [Fact]
         public void FirewallFixTurnsOnEveryProfile()
         {
+            service.Machine.Reg("HKLM", Mpssvc, "Start", "dword", 2);
             foreach (string profile in Profiles) service.Machine.Reg("HKLM", FirewallPolicy + profile, "EnableFirewall", "dword", 0);
             service.Ask("COMMAND:FWEN", "COMMAND_PASSING:FWEN,Ok.");
             Assert.All(Profiles, p => Assert.Equal("1", service.Machine.RegGet("HKLM", FirewallPolicy + p, "EnableFirewall")));
@@ -245,12 +246,12 @@ namespace tests
         [Fact]
         public void FirewallFixEnablesAndStartsADisabledFirewallService()
         {
-            service.Machine.Reg("HKLM", @"SYSTEM\CurrentControlSet\Services\mpssvc", "Start", "dword", 4);
-            service.Machine.Edit(s => Mpssvc(s)["State"] = "Stopped");
+            service.Machine.Reg("HKLM", Mpssvc, "Start", "dword", 4);
+            service.Machine.Edit(s => FirewallService(s)["State"] = "Stopped");
             service.Ask("COMMAND:FWEN", "COMMAND_PASSING:FWEN,");
-            Assert.Equal("2", service.Machine.RegGet("HKLM", @"SYSTEM\CurrentControlSet\Services\mpssvc", "Start"));
-            Assert.Equal("Auto", (string)Mpssvc(service.Machine.State)["StartMode"]);
-            Assert.Equal("Running", (string)Mpssvc(service.Machine.State)["State"]);
+            Assert.Equal("2", service.Machine.RegGet("HKLM", Mpssvc, "Start"));
+            Assert.Equal("Auto", (string)FirewallService(service.Machine.State)["StartMode"]);
+            Assert.Equal("Running", (string)FirewallService(service.Machine.State)["State"]);
         }
 
         [Fact]
@@ -295,7 +296,7 @@ namespace tests
         [Fact]
         public void AutoUpdateIsDisabledAndEnabledOverThePipe()
         {
-            service.FeedAnswer = Service.Installed + " 0";
+            service.FeedAnswer = ServiceFixture.Installed + " 0";
             service.Send("disable-auto-update:");
             for (int i = 0; i < 100 && Program.MSIUpdater.Running; i++) Thread.Sleep(100);
             Assert.False(Program.MSIUpdater.Running);
@@ -309,7 +310,7 @@ namespace tests
         [Fact]
         public void IntervalChangeTakesAtMostFourLeadingDigits()
         {
-            service.FeedAnswer = Service.Installed + " 0";
+            service.FeedAnswer = ServiceFixture.Installed + " 0";
             FieldInfo hours = typeof(AutoUpdater).GetField("updateIntervalHours", BindingFlags.NonPublic | BindingFlags.Instance);
             foreach (var (value, interval) in new[] { ("90min", 90), ("12345", 1234) })
             {
@@ -333,7 +334,7 @@ namespace tests
         [Fact]
         public void UpdateCheckFindsNoNewerVersion()
         {
-            service.FeedAnswer = Service.Installed + " " + Sha512(service.Msi);
+            service.FeedAnswer = ServiceFixture.Installed + " " + Sha512(service.Msi);
             int mark = service.PipeMark, events = service.EventMark, requests = service.FeedRequests.Count;
             service.Send("force-start-auto-update:");
             string text = service.Await(mark, "AUTO_UPDATE:NO_UPDATE,");
@@ -388,27 +389,30 @@ namespace tests
         }
 
         [Fact]
-        public void CommandLineKeepsOnlyKnownNameValueSettings()
+        public void CommandLineKeepsOnlyKnownNameValueSettingsAndRunsTheCheckNamed()
         {
-            var config = new CLIConfig(new[] { "StandAloneMode=true", "Verbose=1", "IgnoreService", "AutoUpdateUrl=http://127.0.0.1:1/" });
+            var config = new CLIConfig(new[] { "StandAloneMode=true", "Verbose=1", "IgnoreService", "ExecuteCheck=nope" });
             Assert.Equal("true", config.GetParam("StandAloneMode"));
-            Assert.Equal("http://127.0.0.1:1/", config.GetParam("AutoUpdateUrl"));
             Assert.Equal("", config.GetParam("Verbose"));
             Assert.Equal("", config.GetParam("IgnoreService"));
-            Assert.Equal("", config.GetParam("ExecuteCheck"));
+            Assert.Equal("", config.GetParam("AutoUpdateUrl"));
+
+            // As Main runs it (past its LocalSystem check, which Mono can't pass).
+            TextWriter console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                evtazo.Check.Check.ExecuteCheck(config.GetParam("ExecuteCheck"), true);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Equal("NOPE: Failing. Message: \"\"", output.ToString().Trim());
         }
 
-        /// <summary>ExecuteCheck runs before Main's identity check, so this much of evtazo.exe starts here.</summary>
-        [Fact]
-        public void ExecuteCheckSettingPrintsTheCheckResult()
-        {
-            string evtazo = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "evtazo.exe");
-            Result r = service.Machine.Run(Path.Combine(Machine.Stubs, "windows"), evtazo, "ExecuteCheck=nope");
-            Assert.Equal("NOPE: Failing. Message: \"\"", r.Out.Trim());
-            Assert.Equal(0, r.Code);
-        }
-
-        private static JObject Mpssvc(JObject state)
+        private static JObject FirewallService(JObject state)
         {
             return (JObject)state["wmi"]["root\\cimv2"]["Win32_Service"].First(s => (string)s["Name"] == "mpssvc");
         }

@@ -360,10 +360,7 @@ namespace tests
         public void NewerVersionIsVerifiedBeforeItsInstallIsTried()
         {
             service.FeedAnswer = "2.1.0 " + Sha512(service.Msi);
-            string app = Path.Combine(service.Machine.ProgramFilesX86, "SolsaVik", "SolsaVik.exe");
-            Directory.CreateDirectory(Path.GetDirectoryName(app));
-            File.Copy(Path.Combine(Machine.Stubs, "native", "SolsaVik.exe"), app);
-            Process running = service.Machine.Start(app);
+            Process running = service.Machine.Start(service.Machine.InstallApp(Path.Combine(service.Machine.ProgramFilesX86, "SolsaVik", "SolsaVik.exe")));
             int mark = service.EventMark;
             service.Send("force-start-auto-update:");
             try

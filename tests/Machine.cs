@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -102,10 +103,17 @@ namespace tests
             using (Process p = Start(file, args))
             {
                 p.StandardInput.Close();
+                var output = p.StandardOutput.ReadToEndAsync();
                 var err = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd();
                 if (!p.WaitForExit(120000)) throw new TimeoutException(file + " " + string.Join(" ", args));
-                return new Result { Out = output, Err = err.Result, Code = p.ExitCode };
+                // A program the command started (the desktop app) may keep its output open.
+                Task.WaitAll(new Task[] { output, err }, 5000);
+                return new Result
+                {
+                    Out = output.IsCompleted ? output.Result : "",
+                    Err = err.IsCompleted ? err.Result : "",
+                    Code = p.ExitCode
+                };
             }
         }
 

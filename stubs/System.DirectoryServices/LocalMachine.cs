@@ -10,9 +10,8 @@ namespace System.DirectoryServices
         /// <summary>wmi root\cimv2 Win32_ComputerSystem[0], or an empty object.</summary>
         public static JObject ComputerSystem(JObject state)
         {
-            JObject cimv2 = (state["wmi"] as JObject)?.GetValue(@"root\cimv2", StringComparison.OrdinalIgnoreCase) as JObject;
-            JArray systems = cimv2?.GetValue("Win32_ComputerSystem", StringComparison.OrdinalIgnoreCase) as JArray;
-            return systems != null && systems.Count > 0 ? (JObject)systems[0] : new JObject();
+            JArray systems = StandInState.Cimv2(state, "Win32_ComputerSystem");
+            return systems.Count > 0 ? (JObject)systems[0] : new JObject();
         }
 
         /// <summary>The account named "name" or "COMPUTER\name", or with that SID; null if none.</summary>

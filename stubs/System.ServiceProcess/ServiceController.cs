@@ -1,7 +1,6 @@
 // Stand-in Windows host: System.ServiceProcess.ServiceController (the Service Control Manager)
 // over the state file's wmi root\cimv2 Win32_Service instances; Start and Stop write State back.
 using System.ComponentModel;
-using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using WindowsStandIn;
 
@@ -42,7 +41,7 @@ namespace System.ServiceProcess
             JObject state = StandInState.Load();
             JObject service = Open(state);
             string serviceName = (string)service["Name"];
-            if (IsDisabled(service))
+            if (StandInState.IsDisabled(service))
                 throw new InvalidOperationException("Cannot start service " + serviceName + " on computer '.'.",
                     new Win32Exception(1058, "The service cannot be started, either because it is disabled or because it has no enabled devices associated with it"));
             if (ParseState((string)service["State"]) == ServiceControllerStatus.Running)
@@ -80,8 +79,7 @@ namespace System.ServiceProcess
         /// <summary>The Win32_Service instance named (or display-named) so, matched case-insensitively.</summary>
         private static JObject FindService(JObject state, string name)
         {
-            JObject cimv2 = (state["wmi"] as JObject)?.GetValue(@"root\cimv2", StringComparison.OrdinalIgnoreCase) as JObject;
-            JArray services = cimv2?.GetValue("Win32_Service", StringComparison.OrdinalIgnoreCase) as JArray ?? new JArray();
+            JArray services = StandInState.Cimv2(state, "Win32_Service");
             foreach (JObject service in services)
             {
                 if (string.Equals((string)service["Name"], name, StringComparison.OrdinalIgnoreCase))
@@ -93,18 +91,6 @@ namespace System.ServiceProcess
                     return service;
             }
             return null;
-        }
-
-        /// <summary>Registry Start value 4 when present, else the state's StartMode "Disabled".</summary>
-        private static bool IsDisabled(JObject service)
-        {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + (string)service["Name"]))
-            {
-                object start = key?.GetValue("Start");
-                if (start != null)
-                    return Convert.ToInt32(start) == 4;
-            }
-            return string.Equals((string)service["StartMode"], "Disabled", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>WMI State text ("Running", "Stop Pending", …) as the enum.</summary>

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using WindowsStandIn;
 
@@ -65,18 +64,12 @@ namespace WUApiLib
             return new SearchResult(updates);
         }
 
-        /// <summary>wuauserv's Start value in the registry (4 = disabled), else its StartMode in the state.</summary>
+        /// <summary>Whether wuauserv is disabled, by its registry Start value or else its state.</summary>
         private static bool WindowsUpdateDisabled(JObject state)
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\wuauserv"))
-            {
-                object start = key?.GetValue("Start");
-                if (start != null) return Convert.ToInt32(start) == 4;
-            }
-            var services = state["wmi"]?["root\\cimv2"]?["Win32_Service"] as JArray ?? new JArray();
-            var service = services.OfType<JObject>()
+            var service = StandInState.Cimv2(state, "Win32_Service").OfType<JObject>()
                 .FirstOrDefault(s => string.Equals((string)s["Name"], "wuauserv", StringComparison.OrdinalIgnoreCase));
-            return service != null && (string)service["StartMode"] == "Disabled";
+            return StandInState.IsDisabled(service ?? new JObject { ["Name"] = "wuauserv" });
         }
 
         private static bool Flag(JObject update, string name)

@@ -65,7 +65,7 @@ namespace SolsaVik.Shared
                             if (string.IsNullOrEmpty(folder))
                                 continue;
                             var file = Path.Combine(folder, "SolsaVik", "logs", ProgramName() + ".log");
-                            if (TryAppend(file, line))
+                            if (TryCreateFolder(file) && TryAppend(file, line))
                             {
                                 logFile = file;
                                 break;
@@ -79,11 +79,23 @@ namespace SolsaVik.Shared
             }
         }
 
-        private static bool TryAppend(string file, string line)
+        private static bool TryCreateFolder(string file)
         {
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private static bool TryAppend(string file, string line)
+        {
+            try
+            {
                 using (var stream = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
                 {
                     var bytes = Encoding.UTF8.GetBytes(line);

@@ -15,7 +15,6 @@ namespace tests
     /// </summary>
     public class HelperCommandTests : IDisposable
     {
-        private const string AliceSid = "S-1-5-21-1004336348-1177238915-682003330-1001";
         private const string Uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
         private readonly Machine m = new Machine();
 
@@ -91,7 +90,7 @@ namespace tests
             m.Reg("HKLM", @"SOFTWARE\SolsaVik", "uuid", "string", "machine-uuid");
             Assert.Equal("machine-uuid", Out("get-uuid"));
 
-            m.Reg("HKU", AliceSid + @"\Software\SolsaVik", "uuid", "string", "user-uuid");
+            m.Syvatia("update-registry-keys", "user-uuid", "production", "1.2.3");
             Assert.Equal("user-uuid", Out("get-uuid"));
         }
 

@@ -77,6 +77,7 @@ namespace tests
             Program.AppEvents = new AppEvents();
             Program.CLIConfig = new CLIConfig(new[] { "AutoUpdateUrl=" + url });
             Program.SentryClient = new ErrorReporting();
+            new Fix();
             Program.IPC = new IPCServer();
             Program.MSIUpdater = new AutoUpdater(forceUpdate: false);
             Attach();
@@ -271,6 +272,16 @@ namespace tests
             {
                 Environment.SetEnvironmentVariable("USERNAME", "alice");
             }
+        }
+
+        [Fact]
+        public void AutoUpdateFixTurnsTheWindows10PolicyToAutomatic()
+        {
+            const string Au = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
+            service.Machine.Reg("HKLM", @"SYSTEM\CurrentControlSet\services\wuauserv", "Start", "dword", 2);
+            service.Machine.Reg("HKLM", Au, "AUOptions", "dword", 2);
+            service.Ask("COMMAND:AOUE", "COMMAND_PASSING:AOUE,");
+            Assert.Equal("4", service.Machine.RegGet("HKLM", Au, "AUOptions"));
         }
 
         [Fact]

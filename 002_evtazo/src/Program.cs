@@ -50,6 +50,7 @@ namespace evtazo
             }
 
             var createShortCut = new ElectronApp();
+            new Fix();
             IPC = new IPCServer();
             MSIUpdater = new AutoUpdater(forceUpdate: false);
             if (CLIConfig.GetParam("StandAloneMode") == "true")

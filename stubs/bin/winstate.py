@@ -5,7 +5,7 @@
 #   winstate.py reg set <HKLM|HKCU|HKU> <path> <name> <dword|qword|string|expand|multi> <value>…
 #   winstate.py reg get <hive> <path> <name>
 #   winstate.py reg delete <hive> <path> [name]
-#   winstate.py env                      computer name, user and user's domain, one a line
+#   winstate.py env                      computer name, user, user's domain and user's SID, one a line
 #   winstate.py account <name>           "<has password 0|1> <bad password count>"
 #   winstate.py logon <name> <password>  "1" or "0"; a failed logon counts a bad password
 import base64
@@ -167,7 +167,9 @@ def main(args):
     elif args[:2] == ["reg", "delete"] and len(args) in (4, 5):
         reg_delete(*args[2:])
     elif args == ["env"]:
-        print("\n".join(computer(load())))
+        state = load()
+        account = find(state.get("accounts", []), computer(state)[1]) or {}
+        print("\n".join(computer(state) + (account.get("SID", ""),)))
     elif args[:1] == ["account"] and len(args) == 2:
         account = find(load().get("accounts", []), args[1])
         if account is None:

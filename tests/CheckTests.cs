@@ -9,6 +9,9 @@ namespace tests
     /// </summary>
     public class CheckTests : IDisposable
     {
+        private const string ScreensaverUi = @"Control Panel\Desktop";
+        private const string ScreensaverPolicy = @"Software\Policies\Microsoft\Windows\Control Panel\Desktop";
+        private const string PowerSchemes = @"SYSTEM\CurrentControlSet\Control\Power\User\PowerSchemes";
         private readonly Machine m = new Machine();
 
         public void Dispose()
@@ -79,50 +82,45 @@ namespace tests
         [Fact]
         public void ScreensaverCheckTakesACompletePolicyOverTheUiSetting()
         {
-            const string ui = @"Control Panel\Desktop";
-            const string policy = @"Software\Policies\Microsoft\Windows\Control Panel\Desktop";
             Assert.Equal("0", Out("check-screensaver"));
 
-            m.Reg("HKCU", ui, "ScreenSaveTimeOut", "string", "600");
+            m.Reg("HKCU", ScreensaverUi, "ScreenSaveTimeOut", "string", "600");
             Assert.Equal("0", Out("check-screensaver"));
 
-            m.Reg("HKCU", ui, "SCRNSAVE.EXE", "string", "scrnsave.scr");
+            m.Reg("HKCU", ScreensaverUi, "SCRNSAVE.EXE", "string", "scrnsave.scr");
             Assert.Equal("600", Out("check-screensaver"));
 
-            m.Reg("HKCU", policy, "ScreenSaveTimeOut", "string", "900");
+            m.Reg("HKCU", ScreensaverPolicy, "ScreenSaveTimeOut", "string", "900");
             Assert.Equal("600", Out("check-screensaver"));
 
-            m.Reg("HKCU", policy, "SCRNSAVE.EXE", "string", "scrnsave.scr");
+            m.Reg("HKCU", ScreensaverPolicy, "SCRNSAVE.EXE", "string", "scrnsave.scr");
             Assert.Equal("900", Out("check-screensaver"));
         }
 
         [Fact]
         public void ScreensaverFixWritesThePolicyKeyOrElseTheUiKey()
         {
-            const string ui = @"Control Panel\Desktop";
-            const string policy = @"Software\Policies\Microsoft\Windows\Control Panel\Desktop";
             Assert.Equal("0", Out("fix-screensaver"));
 
-            m.Reg("HKCU", ui, "Wallpaper", "string", "");
+            m.Reg("HKCU", ScreensaverUi, "Wallpaper", "string", "");
             Assert.Equal("1", Out("fix-screensaver"));
-            Assert.Equal("300", m.RegGet("HKCU", ui, "ScreenSaveTimeOut"));
+            Assert.Equal("300", m.RegGet("HKCU", ScreensaverUi, "ScreenSaveTimeOut"));
 
-            m.Reg("HKCU", policy, "NoDispScrSavPage", "dword", 0);
+            m.Reg("HKCU", ScreensaverPolicy, "NoDispScrSavPage", "dword", 0);
             m.Env["UTILITY_ST5M_TIMEOUT"] = "600";
             Assert.Equal("1 | GP", Out("fix-screensaver"));
-            Assert.Equal("600", m.RegGet("HKCU", policy, "ScreenSaveTimeOut"));
-            Assert.Equal("300", m.RegGet("HKCU", ui, "ScreenSaveTimeOut"));
+            Assert.Equal("600", m.RegGet("HKCU", ScreensaverPolicy, "ScreenSaveTimeOut"));
+            Assert.Equal("300", m.RegGet("HKCU", ScreensaverUi, "ScreenSaveTimeOut"));
         }
 
         [Fact]
         public void PasswordFromSleepNeedsTheActiveSchemesWakeupPassword()
         {
-            const string schemes = @"SYSTEM\CurrentControlSet\Control\Power\User\PowerSchemes";
             const string balanced = "381b4222-f694-41f0-9685-ff5bb260df2e";
-            const string setting = schemes + @"\" + balanced + @"\0e796bdb-100d-47d6-a2d5-f7d2daa51f51";
+            const string setting = PowerSchemes + @"\" + balanced + @"\0e796bdb-100d-47d6-a2d5-f7d2daa51f51";
             Assert.Equal("0", Out("check-password-from-sleep"));
 
-            m.Reg("HKLM", schemes, "ActivePowerScheme", "string", balanced);
+            m.Reg("HKLM", PowerSchemes, "ActivePowerScheme", "string", balanced);
             m.Reg("HKLM", setting, "ACSettingIndex", "dword", 1);
             Assert.Equal("1", Out("check-password-from-sleep"));
 
@@ -133,9 +131,8 @@ namespace tests
         [Fact]
         public void PasswordCheckFailsOnlyWhenABlankLogonSucceedsWithNoBadAttempts()
         {
-            const string schemes = @"SYSTEM\CurrentControlSet\Control\Power\User\PowerSchemes";
-            m.Reg("HKLM", schemes, "ActivePowerScheme", "string", "balanced");
-            m.Reg("HKLM", schemes + @"\balanced\0e796bdb-100d-47d6-a2d5-f7d2daa51f51", "ACSettingIndex", "dword", 1);
+            m.Reg("HKLM", PowerSchemes, "ActivePowerScheme", "string", "balanced");
+            m.Reg("HKLM", PowerSchemes + @"\balanced\0e796bdb-100d-47d6-a2d5-f7d2daa51f51", "ACSettingIndex", "dword", 1);
             m.Edit(s =>
             {
                 s["wmi"]["root\\cimv2"]["Win32_ComputerSystem"][0]["UserName"] = "DESKTOP-STANDIN\\guest";

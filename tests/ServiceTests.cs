@@ -277,11 +277,11 @@ namespace tests
         [Fact]
         public void AutoUpdateFixTurnsTheWindows10PolicyToAutomatic()
         {
-            const string Au = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
+            const string au = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
             service.Machine.Reg("HKLM", @"SYSTEM\CurrentControlSet\services\wuauserv", "Start", "dword", 2);
-            service.Machine.Reg("HKLM", Au, "AUOptions", "dword", 2);
+            service.Machine.Reg("HKLM", au, "AUOptions", "dword", 2);
             service.Ask("COMMAND:AOUE", "COMMAND_PASSING:AOUE,");
-            Assert.Equal("4", service.Machine.RegGet("HKLM", Au, "AUOptions"));
+            Assert.Equal("4", service.Machine.RegGet("HKLM", au, "AUOptions"));
         }
 
         [Fact]

@@ -168,8 +168,9 @@ def main(args):
         reg_delete(*args[2:])
     elif args == ["env"]:
         state = load()
-        account = find(state.get("accounts", []), computer(state)[1]) or {}
-        print("\n".join(computer(state) + (account.get("SID", ""),)))
+        facts = computer(state)
+        account = find(state.get("accounts", []), facts[1]) or {}
+        print("\n".join(facts + (account.get("SID", ""),)))
     elif args[:1] == ["account"] and len(args) == 2:
         account = find(load().get("accounts", []), args[1])
         if account is None:

@@ -296,6 +296,22 @@ namespace tests
         }
 
         [Fact]
+        public void CreateShortcutsLinksTheDesktopAndStartMenuToTheTarget()
+        {
+            string target = @"C:\Users\alice\AppData\Local\SolsaVik\SolsaVik.exe";
+            m.Env["DESKTOP_SHORTCUT"] = "true";
+            m.Env["squirrel_target"] = target;
+            m.WorkingDirectory = Directory.CreateDirectory(Path.Combine(m.Root, "start")).FullName;
+            Directory.CreateDirectory(Path.Combine(m.WorkingDirectory, "Programs"));
+
+            m.Syvatia("create-shortcuts");
+
+            Assert.Contains("Path=" + target, File.ReadAllLines(Path.Combine(m.Profile, "Desktop", "SolsaVik.lnk")));
+            Assert.Contains("Path=" + target, File.ReadAllLines(Path.Combine(m.WorkingDirectory, "Programs", "SolsaVik.lnk")));
+            Assert.False(File.Exists(Path.Combine(m.C, "ProgramData", "SolsaVik", "logs", "syvatia.log")) && m.Log.Contains("Could not create shorcut"));
+        }
+
+        [Fact]
         public void UninstallAppEndsTheAppAndHandsOverToItsProxyCopy()
         {
             Process app = m.Start(m.InstallApp(Path.Combine(m.ProgramFilesX86, "CyberSmart", "SolsaVik.exe")));

@@ -24,6 +24,8 @@ namespace tests
 
         public readonly string Root = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
         public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
+        /// <summary>The folder the programs start in; the test runner's when null.</summary>
+        public string WorkingDirectory;
         private readonly List<Process> started = new List<Process>();
 
         public Machine()
@@ -127,6 +129,7 @@ namespace tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            if (WorkingDirectory != null) info.WorkingDirectory = WorkingDirectory;
             info.EnvironmentVariables["WINDOWS_ROOT"] = Root;
             info.EnvironmentVariables["WINDOWS_STANDIN"] = StateFile;
             foreach (var pair in Env) info.EnvironmentVariables[pair.Key] = pair.Value;

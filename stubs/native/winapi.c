@@ -1,7 +1,10 @@
 /*
  * Stand-in Windows host: the kernel32, user32, Netapi32 and advapi32 functions the project calls
- * through DllImport, built as libwinapi.so and mapped with Mono's dllmap (see stubs/windows).
+ * through DllImport, and ole32's CoCreateInstance for the shell link, built as libwinapi.so and
+ * mapped with Mono's dllmap (see stubs/windows).
  * Account data come from the state file through "winstate.py" in $WINDOWS_STUBS/bin.
+ * The shell link writes the stand-in's own plain link file (Description=, Path=, Arguments= lines),
+ * not the Windows .lnk format.
  * Build: gcc -shared -fPIC -o libwinapi.so winapi.c -ldl
  */
 #define _GNU_SOURCE
@@ -229,4 +232,135 @@ int LogonUser(const char *user, const char *domain, const char *password, int lo
     *token = ok ? (void *)1 : NULL;
     errno = ok ? 0 : ERROR_LOGON_FAILURE;
     return ok;
+}
+
+/* ole32: the shell link (CLSID_ShellLink), one object with IShellLinkW and IPersistFile. */
+typedef struct
+{
+    uint32_t data1;
+    uint16_t data2, data3;
+    uint8_t data4[8];
+} GUID;
+
+#define S_OK 0
+#define E_NOTIMPL ((int32_t)0x80004001)
+#define E_NOINTERFACE ((int32_t)0x80004002)
+#define E_FAIL ((int32_t)0x80004005)
+#define REGDB_E_CLASSNOTREG ((int32_t)0x80040154)
+
+static const GUID CLSID_ShellLink = { 0x00021401, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
+static const GUID IID_IUnknown = { 0x00000000, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
+static const GUID IID_IShellLinkW = { 0x000214F9, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
+static const GUID IID_IPersistFile = { 0x0000010B, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
+
+typedef struct
+{
+    void **shellLink; /* IShellLinkW's vtable */
+    void **persistFile; /* IPersistFile's vtable */
+    uint32_t refs;
+    char description[1024], path[1024], arguments[1024];
+} ShellLinkObject;
+
+static void *shellLinkVtbl[21];
+
+/* The object behind either interface pointer. */
+static ShellLinkObject *link_of(void *self)
+{
+    void ***itf = self;
+    return (ShellLinkObject *)(*itf == shellLinkVtbl ? itf : itf - 1);
+}
+
+static int32_t link_QueryInterface(void *self, const GUID *iid, void **out)
+{
+    ShellLinkObject *link = link_of(self);
+    if (!memcmp(iid, &IID_IUnknown, sizeof(GUID)) || !memcmp(iid, &IID_IShellLinkW, sizeof(GUID)))
+        *out = &link->shellLink;
+    else if (!memcmp(iid, &IID_IPersistFile, sizeof(GUID)))
+        *out = &link->persistFile;
+    else
+    {
+        *out = NULL;
+        return E_NOINTERFACE;
+    }
+    link->refs++;
+    return S_OK;
+}
+
+static uint32_t link_AddRef(void *self)
+{
+    return ++link_of(self)->refs;
+}
+
+static uint32_t link_Release(void *self)
+{
+    ShellLinkObject *link = link_of(self);
+    uint32_t refs = --link->refs;
+    if (refs == 0)
+        free(link);
+    return refs;
+}
+
+static int32_t link_NotImplemented(void)
+{
+    return E_NOTIMPL;
+}
+
+static int32_t link_SetDescription(void *self, const uint16_t *name)
+{
+    utf16_to_utf8(name, link_of(self)->description, sizeof(link_of(self)->description));
+    return S_OK;
+}
+
+static int32_t link_SetArguments(void *self, const uint16_t *args)
+{
+    utf16_to_utf8(args, link_of(self)->arguments, sizeof(link_of(self)->arguments));
+    return S_OK;
+}
+
+static int32_t link_SetPath(void *self, const uint16_t *file)
+{
+    utf16_to_utf8(file, link_of(self)->path, sizeof(link_of(self)->path));
+    return S_OK;
+}
+
+/* IPersistFile Save: the path as Mono's file calls take it, '\' as '/' and, when it does not
+   begin with '/', relative to the working folder. */
+static int32_t link_Save(void *self, const uint16_t *fileName, int remember)
+{
+    ShellLinkObject *link = link_of(self);
+    char name[4096], path[4100];
+    utf16_to_utf8(fileName, name, sizeof(name));
+    snprintf(path, sizeof(path), "%s%s", name[0] == '/' ? "" : "./", name);
+    for (char *c = path; *c; c++)
+        if (*c == '\\')
+            *c = '/';
+    FILE *f = fopen(path, "w");
+    if (f == NULL)
+        return E_FAIL;
+    fprintf(f, "Description=%s\nPath=%s\nArguments=%s\n", link->description, link->path, link->arguments);
+    return fclose(f) == 0 ? S_OK : E_FAIL;
+}
+
+#define NOTIMPL (void *)link_NotImplemented
+/* IUnknown, then IShellLinkW's slots in ShellLink.cs's order: GetPath … Resolve, SetPath. */
+static void *shellLinkVtbl[21] = { link_QueryInterface, link_AddRef, link_Release,
+    NOTIMPL, NOTIMPL, NOTIMPL, NOTIMPL, link_SetDescription, NOTIMPL, NOTIMPL, NOTIMPL, link_SetArguments,
+    NOTIMPL, NOTIMPL, NOTIMPL, NOTIMPL, NOTIMPL, NOTIMPL, NOTIMPL, NOTIMPL, link_SetPath };
+/* IUnknown, GetClassID, IsDirty, Load, Save, SaveCompleted, GetCurFile. */
+static void *persistFileVtbl[] = { link_QueryInterface, link_AddRef, link_Release,
+    NOTIMPL, NOTIMPL, NOTIMPL, link_Save, NOTIMPL, NOTIMPL };
+
+/* ole32 CoCreateInstance: only the shell link is a registered class here. */
+int32_t CoCreateInstance(const GUID *clsid, void *outer, uint32_t context, const GUID *iid, void **out)
+{
+    *out = NULL;
+    if (memcmp(clsid, &CLSID_ShellLink, sizeof(GUID)))
+        return REGDB_E_CLASSNOTREG;
+    ShellLinkObject *link = calloc(1, sizeof(ShellLinkObject));
+    link->shellLink = shellLinkVtbl;
+    link->persistFile = persistFileVtbl;
+    int32_t hr = link_QueryInterface(&link->shellLink, iid, out);
+    if (hr != S_OK)
+        free(link);
+    return hr;
 }

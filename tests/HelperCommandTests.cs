@@ -308,7 +308,7 @@ namespace tests
 
             Assert.Contains("Path=" + target, File.ReadAllLines(Path.Combine(m.Profile, "Desktop", "SolsaVik.lnk")));
             Assert.Contains("Path=" + target, File.ReadAllLines(Path.Combine(m.WorkingDirectory, "Programs", "SolsaVik.lnk")));
-            Assert.False(File.Exists(Path.Combine(m.C, "ProgramData", "SolsaVik", "logs", "syvatia.log")) && m.Log.Contains("Could not create shorcut"));
+            Assert.DoesNotContain("Could not create shorcut", m.Log);
         }
 
         [Fact]

@@ -58,7 +58,15 @@ namespace tests
         public string C { get { return Path.Combine(Root, "C"); } }
         public string Profile { get { return Path.Combine(C, "Users", "alice"); } }
         public string ProgramFilesX86 { get { return Path.Combine(C, "Program Files (x86)"); } }
-        public string Log { get { return File.ReadAllText(Path.Combine(C, "ProgramData", "SolsaVik", "logs", "syvatia.log")); } }
+        /// <summary>The helper program's log; empty when nothing was logged.</summary>
+        public string Log
+        {
+            get
+            {
+                string log = Path.Combine(C, "ProgramData", "SolsaVik", "logs", "syvatia.log");
+                return File.Exists(log) ? File.ReadAllText(log) : "";
+            }
+        }
 
         public JObject State
         {

@@ -323,17 +323,14 @@ static int32_t link_SetPath(void *self, const uint16_t *file)
     return S_OK;
 }
 
-/* IPersistFile Save: the path as Mono's file calls take it, '\' as '/' and, when it does not
-   begin with '/', relative to the working folder. */
+/* IPersistFile Save: the path as Mono's file calls take it, relative to the working folder when it
+   does not begin with '/' ('\' becomes '/' in fopen, stubs/native/winpaths.c). */
 static int32_t link_Save(void *self, const uint16_t *fileName, int remember)
 {
     ShellLinkObject *link = link_of(self);
     char name[4096], path[4100];
     utf16_to_utf8(fileName, name, sizeof(name));
     snprintf(path, sizeof(path), "%s%s", name[0] == '/' ? "" : "./", name);
-    for (char *c = path; *c; c++)
-        if (*c == '\\')
-            *c = '/';
     FILE *f = fopen(path, "w");
     if (f == NULL)
         return E_FAIL;

@@ -276,6 +276,7 @@ namespace tests
 
             Assert.Equal("", Out("replace-updater", "00" + hash.Substring(2)));
             Assert.True(File.Exists(update));
+            File.WriteAllText(Path.Combine(windows, "SolsaVik Updater.exe"), "old updater");
 
             Assert.Equal("file moved", Out("replace-updater", hash));
             Assert.Equal("new updater", File.ReadAllText(Path.Combine(windows, "SolsaVik Updater.exe")));

@@ -812,9 +812,12 @@ namespace syvatia
                     // value may be given in either case.
                     if (BitConverter.ToString(sha256.ComputeHash(sourceStream)).Replace("-", "").ToLower() == expectedHash.ToLower())
                     {
-                        Console.WriteLine("file moved");
-                        // File.Move throws if the target already exists.
+                        // The update is closed and the old updater removed first: File.Move throws
+                        // on an open source or an existing target.
+                        sourceStream.Dispose();
+                        File.Delete(updateTarget);
                         File.Move(target, updateTarget);
+                        Console.WriteLine("file moved");
                     }
                     else
                     {

@@ -401,6 +401,10 @@ namespace tests
         {
             Assert.Equal("1", Out("registry-set", @"Software\SolsaVik\Test", "Mode", "REG_DWORD", "300"));
             Assert.Equal("300", m.RegGet("HKCU", @"Software\SolsaVik\Test", "Mode"));
+            Assert.Equal("1", Out("registry-set", @"Software\SolsaVik\Test", "Key", "REG_BINARY", "01ff"));
+            Assert.Equal("01ff", m.RegGet("HKCU", @"Software\SolsaVik\Test", "Key"));
+            Assert.Equal("1", Out("registry-set", @"Software\SolsaVik\Test", "Hosts", "REG_MULTI_SZ", @"a\0b"));
+            Assert.Equal("a\nb", m.RegGet("HKCU", @"Software\SolsaVik\Test", "Hosts"));
 
             Result bad = m.Syvatia("registry-set", @"Software\SolsaVik\Test", "Mode", "REG_DWORD", "many");
             Assert.Equal("", bad.Out);

@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Win32;
 using System.Text.RegularExpressions;
+using System.Runtime.Remoting.Metadata.W3cXsd2001;
 
 namespace syvatia
 {
@@ -182,7 +183,7 @@ namespace syvatia
                     key_ = HKCU.OpenSubKey(path, true);
                     // The string is converted per kind, e.g. "300" with REG_DWORD stores the
                     // number 300. A value that cannot be converted throws and prints "0".
-                    key_.SetValue(key, value, type_);
+                    key_.SetValue(key, ToKind(value, type_), type_);
                     Console.WriteLine("1");
 
                 }
@@ -197,7 +198,7 @@ namespace syvatia
 
                 try
                 {
-                    key_.SetValue(key, value, type_);
+                    key_.SetValue(key, ToKind(value, type_), type_);
                     Console.WriteLine("1");
                 }
                 catch
@@ -211,6 +212,19 @@ namespace syvatia
             {
                 key_.Dispose();
             }
+        }
+
+        /// <summary>
+        /// The data in reg.exe's form: hex digits for REG_BINARY (e.g. "01ff"), strings separated
+        /// by \0 for REG_MULTI_SZ (e.g. "a\0b"); the other kinds convert the string themselves.
+        /// </summary>
+        private static object ToKind(string value, RegistryValueKind kind)
+        {
+            if (kind == RegistryValueKind.Binary)
+                return SoapHexBinary.Parse(value).Value;
+            if (kind == RegistryValueKind.MultiString)
+                return value.Split(new[] { @"\0" }, StringSplitOptions.None);
+            return value;
         }
     }
 }

@@ -94,7 +94,7 @@ namespace tests
             Assert.Equal("600", Out("check-screensaver"));
 
             m.Reg("HKCU", ScreensaverPolicy, "SCRNSAVE.EXE", "string", "scrnsave.scr");
-            Assert.Equal("900", Out("check-screensaver"));
+            Assert.Equal("900 | GP", Out("check-screensaver"));
         }
 
         [Fact]

@@ -342,7 +342,7 @@ namespace syvatia
                 if (policiesST5M != null && policiesSCRNSAVE != null)
                 {
                     SolsaVik.Shared.LogWriter.Write("Screen saver timeout must be enabled via GPO");
-                    Success(false, policiesST5M.ToString());
+                    Success(true, policiesST5M.ToString());
                 }
                 else
                 {

@@ -12,6 +12,7 @@ namespace tests
         private const string ScreensaverUi = @"Control Panel\Desktop";
         private const string ScreensaverPolicy = @"Software\Policies\Microsoft\Windows\Control Panel\Desktop";
         private const string PowerSchemes = @"SYSTEM\CurrentControlSet\Control\Power\User\PowerSchemes";
+        private const string FirewallProfiles = @"System\CurrentControlSet\services\SharedAccess\Parameters\FirewallPolicy\";
         private readonly Machine m = new Machine();
 
         public void Dispose()
@@ -58,17 +59,16 @@ namespace tests
         [Fact]
         public void FirewallNeedsTheServiceAndTheProfilesOfTheNetwork()
         {
-            const string profiles = @"System\CurrentControlSet\services\SharedAccess\Parameters\FirewallPolicy\";
             m.Reg("HKLM", @"SYSTEM\CurrentControlSet\Services\mpssvc", "Start", "dword", 2);
-            m.Reg("HKLM", profiles + "StandardProfile", "EnableFirewall", "dword", 0);
-            m.Reg("HKLM", profiles + "PublicProfile", "EnableFirewall", "dword", 0);
-            m.Reg("HKLM", profiles + "DomainProfile", "EnableFirewall", "dword", 0);
+            m.Reg("HKLM", FirewallProfiles + "StandardProfile", "EnableFirewall", "dword", 0);
+            m.Reg("HKLM", FirewallProfiles + "PublicProfile", "EnableFirewall", "dword", 0);
+            m.Reg("HKLM", FirewallProfiles + "DomainProfile", "EnableFirewall", "dword", 0);
             Assert.Equal("0", Out("check-firewall"));
 
-            m.Reg("HKLM", profiles + "PublicProfile", "EnableFirewall", "dword", 1);
+            m.Reg("HKLM", FirewallProfiles + "PublicProfile", "EnableFirewall", "dword", 1);
             Assert.Equal("1", Out("check-firewall"));
 
-            m.Reg("HKLM", profiles + "StandardProfile", "EnableFirewall", "dword", 1);
+            m.Reg("HKLM", FirewallProfiles + "StandardProfile", "EnableFirewall", "dword", 1);
             m.Edit(s => s["wmi"]["root\\cimv2"]["Win32_ComputerSystem"][0]["PartOfDomain"] = true);
             Assert.Equal("0", Out("check-firewall"));
 
@@ -77,6 +77,18 @@ namespace tests
 
             m.Edit(s => s["wmi"]["root\\cimv2"]["Win32_Service"][0]["State"] = "Stopped");
             Assert.Equal("0", Out("check-firewall"));
+        }
+
+        [Fact]
+        public void FirewallCountsAMissingServiceOrProfileKeyAsDisabled()
+        {
+            m.Reg("HKLM", FirewallProfiles + "StandardProfile", "EnableFirewall", "dword", 1);
+            Assert.Equal("0", Out("check-firewall"));
+
+            m.Reg("HKLM", @"SYSTEM\CurrentControlSet\Services\mpssvc", "Start", "dword", 2);
+            m.Edit(s => s["wmi"]["root\\cimv2"]["Win32_ComputerSystem"][0]["PartOfDomain"] = true);
+            m.Env["IGNORE_DOMAIN_PROFILE_CHECK"] = "true";
+            Assert.Equal("1", Out("check-firewall"));
         }
 
         [Fact]

@@ -283,8 +283,8 @@ namespace syvatia
         {
             RegistryKey serviceKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\" + serviceName);
             // Start values are 0 boot, 1 system, 2 automatic, 3 manual and 4 disabled, so anything
-            // up to 3 counts as enabled below.
-            int startValue = (int)serviceKey.GetValue("Start");
+            // up to 3 counts as enabled below; a service that is not installed counts as disabled.
+            int startValue = (int)(serviceKey?.GetValue("Start") ?? 4);
             bool isEnabled = false;
             bool isRunning = false;
 

@@ -131,11 +131,11 @@ namespace syvatia
 
         /// <summary>
         /// A profile passes only if EnableFirewall contains "1" and mpssvc is both enabled and
-        /// running. Expects an opened key.
+        /// running. A missing profile key counts as disabled.
         /// </summary>
         private static bool ProcessResult(RegistryKey key)
         {
-            object KeyValue = key.GetValue("EnableFirewall");
+            object KeyValue = key?.GetValue("EnableFirewall");
             ServiceResult svcCheck = Util.checkService("mpssvc");
 
             bool serviceDisabled = !svcCheck.isEnabled && !svcCheck.isRunning ? true : false;

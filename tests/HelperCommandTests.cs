@@ -343,6 +343,21 @@ namespace tests
         }
 
         [Fact]
+        public void UpgradeServiceStartsTheServiceAgainWhenTheCopyFails()
+        {
+            string update = Path.Combine(m.ProgramFilesX86, "CyberSmart", "resources", ".update", "SolsaVikService.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(update));
+            File.WriteAllText(update, "new service");
+            // A folder in the executable's place: every copy attempt fails.
+            Directory.CreateDirectory(Path.Combine(m.C, "ProgramData", "SolsaVik", "SolsaVikService.exe", "in-use"));
+            m.WorkingDirectory = m.ProgramFilesX86;
+
+            m.Syvatia("upgrade-service", "--elevated");
+
+            Assert.Equal("Running", (string)m.Wmi("Win32_Service", "SolsaVik Service")["State"]);
+        }
+
+        [Fact]
         public void ApiHandshakeRepliesWithTheErrorWhenTheApiCannotBeReached()
         {
             // The API's hosts are names on the internet: a proxy on a closed local port keeps the

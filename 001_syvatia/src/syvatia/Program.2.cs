@@ -1217,11 +1217,13 @@ namespace syvatia
                         while (true)
                         {
                             // Up to four copy attempts are made, index 0 through 3, five seconds
-                            // apart; the service is restarted only after a successful copy.
+                            // apart; the service is restarted after a successful copy or the last
+                            // failed one.
                             if (index > tries)
                             {
                                 Console.WriteLine(lastError);
                                 LogWriter.Write("Unable to copy CS service to target dir");
+                                StartCSService();
                                 break;
                             }
                             try

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -121,15 +122,32 @@ namespace tests
             Process app = m.Start(m.InstallApp(Path.Combine(m.ProgramFilesX86, "CyberSmart", "SolsaVik.exe")));
             Thread.Sleep(300);
             Process listen = m.StartSyvatia("--hidden", "listen");
+            Func<string, string> send = (json) =>
+            {
+                listen.StandardInput.Write(json);
+                listen.StandardInput.Flush();
+                return Line(listen);
+            };
 
-            listen.StandardInput.Write("{\"id\": \"cpu\", \"args\": [\"arch\"]}");
-            listen.StandardInput.Flush();
-            Assert.Equal("True", listen.StandardOutput.ReadLine());
-            Assert.Equal("{\"id\": \"cpu\", \"args\": [\"arch\"]}", listen.StandardOutput.ReadLine());
-            Assert.Equal("x64", listen.StandardOutput.ReadLine());
+            // A read that is no command (a blank line, no id) is answered as an unknown command.
+            Assert.Equal("False", send("\n"));
+            Assert.Equal(new[] { "", "" }, new[] { Line(listen), Line(listen) });
+            Assert.Equal("False", send("{\"args\": []}"));
+            Assert.Equal("{\"args\": []}", Line(listen));
+            Assert.Equal("True", send("{\"id\": \"cpu\", \"args\": [\"arch\"]}"));
+            Assert.Equal("{\"id\": \"cpu\", \"args\": [\"arch\"]}", Line(listen));
+            Assert.Equal("x64", Line(listen));
 
             app.Kill();
             Assert.True(listen.WaitForExit(25000));
+        }
+
+        /// <summary>The next line the program prints, failing when none comes.</summary>
+        private static string Line(Process p)
+        {
+            Task<string> line = p.StandardOutput.ReadLineAsync();
+            Assert.True(line.Wait(20000));
+            return line.Result;
         }
 
         [Fact]

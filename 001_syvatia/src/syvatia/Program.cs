@@ -197,13 +197,21 @@ namespace syvatia
             while (stdin.CanRead && (bytesRead = stdin.Read(buffer, 0, buffer.Length)) > 0)
             {
                 // Each read is parsed as one complete JSON command, so a command must arrive whole
-                // in a single read of at most 1024 bytes.
+                // in a single read of at most 1024 bytes; any other read (a part of a command, two
+                // commands, a blank line, no id) is answered as an unknown command.
                 var result = new byte[bytesRead];
                 Buffer.BlockCopy(buffer, 0, result, 0, bytesRead);
 
                 var str = Encoding.UTF8.GetString(result);
                 IncommingCommand command = new IncommingCommand();
-                command = JsonConvert.DeserializeObject<IncommingCommand>(str);
+                try
+                {
+                    command = JsonConvert.DeserializeObject<IncommingCommand>(str) ?? command;
+                }
+                catch (JsonException)
+                {
+                }
+                command.id = command.id ?? "";
 
                 Console.Out.Flush();
                 Console.WriteLine(Commands.Available.ContainsKey(command.id));

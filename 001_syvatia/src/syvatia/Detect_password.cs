@@ -853,8 +853,8 @@ namespace syvatia
                             foreach (string deviceName in SMART_CARD_DEVICES)
                             {
                                 // Matching is a case-sensitive substring test on either the
-                                // friendly name or the instance id.
-                                if(device.FriendlyName.Contains(deviceName) || device.InstanceId.Contains(deviceName))
+                                // friendly name or the instance id; either may be missing.
+                                if(device.FriendlyName?.Contains(deviceName) == true || device.InstanceId?.Contains(deviceName) == true)
                                 {
                                     result = true;
                                 }

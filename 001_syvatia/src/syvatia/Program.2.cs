@@ -50,9 +50,8 @@ namespace syvatia
         /// </summary>
         public static void IterateRegKeys(RegistryKey SubKey, string targetKey, string targetValue)
         {
-            // The null check applies only on the first call; once Iterating is set it is never
-            // cleared, so a later null SubKey reaches GetSubKeyNames.
-            if (SubKey == null && !Iterating) return;
+            // A missing key, at the top or below it, has nothing to search.
+            if (SubKey == null) return;
             Iterating = true;
             foreach (string registryKey in SubKey.GetSubKeyNames())
             {
@@ -101,7 +100,7 @@ namespace syvatia
             }
             else
             {
-                var autoRunSetting = AutoRun.GetValue(paths_HKCU["desktop-edition-GP"][1]).ToString();
+                var autoRunSetting = Convert.ToString(AutoRun.GetValue(paths_HKCU["desktop-edition-GP"][1]));
                 if (autoRunSetting.Contains(paths_HKCU["desktop-edition-GP"][2]))
                 {
                     Program.SentryClient.AddBreadcrum("CHECK", "Autoplay is enabled via GPO", "info");
@@ -119,10 +118,10 @@ namespace syvatia
         public static void CheckAutoplay_override(Dictionary<string, string[]> paths_HKCU, RegistryKey HKCU)
         {
             RegistryKey AutoRun = HKCU.OpenSubKey(paths_HKCU["override"][0]);
-            var drive_type = AutoRun.GetValue(paths_HKCU["override"][1]);
+            var drive_type = AutoRun?.GetValue(paths_HKCU["override"][1]);
             if (drive_type == null)
             {
-                // "0 -2" reports that the override value is absent.
+                // "0 -2" reports that the override value (or its key) is absent.
                 Console.WriteLine("0 -2");
             }
             else
@@ -885,7 +884,15 @@ namespace syvatia
             p.StartInfo = startInfo;
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardOutput = true;
-            p.Start();
+            try
+            {
+                p.Start();
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // PowerShell is absent or blocked.
+                return false;
+            }
             // WaitForExit before reading stdout is only safe while the output stays small, as
             // "echo 1" does.
             p.WaitForExit();
@@ -921,8 +928,10 @@ namespace syvatia
 
             StreamReader stdOutput = p.StandardOutput;
             StreamReader errOutput = p.StandardError;
+            // Standard error is read alongside, so a child filling its error pipe can't block.
+            Task<string> errText = errOutput.ReadToEndAsync();
             stdout = stdOutput.ReadToEnd();
-            stderr = errOutput.ReadToEnd();
+            stderr = errText.Result;
 
             p.WaitForExit();
             return;

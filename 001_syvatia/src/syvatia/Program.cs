@@ -306,6 +306,9 @@ namespace syvatia
             {
                 if (Util.IsGUID(manualUUID))
                 {
+                    // A hidden file can't be opened for create, so the mark is taken off first.
+                    if (File.Exists(filename))
+                        File.SetAttributes(filename, File.GetAttributes(filename) & ~FileAttributes.Hidden);
                     using (StreamWriter writer = new StreamWriter(filename))
                         writer.WriteLine(outputJson);
                     File.SetAttributes(filename, File.GetAttributes(filename) | FileAttributes.Hidden);

@@ -86,8 +86,8 @@ namespace syvatia
         static void Main(string[] args)
         {
             bool hide = false;
-            // "--hidden" is honoured only as the first argument, because the hidden branch below
-            // assumes args[0] is the flag.
+            // "--hidden" counts anywhere in the arguments; the hidden branch below removes it
+            // before reading the command.
             if (Array.IndexOf(args, "--hidden") >= 0)
             {
                 hide = true;
@@ -128,7 +128,7 @@ namespace syvatia
                     specific_commands = Commands.Hidden;
 
                     // Remove the "--hidden" flag so it doesn't pass this argument to the logic
-                    args = args.Where(w => w != args[0]).ToArray();
+                    args = args.Where(w => w != "--hidden").ToArray();
 
                     // set the new command to run
                     action = args[0];

@@ -500,6 +500,8 @@ namespace syvatia
                 // GetFullPath is called only to raise the argument and path exceptions caught
                 // below for a malformed path.
                 Path.GetFullPath(filepath);
+                // A missing path would give the file-time epoch, 1 January 1601.
+                if (!File.Exists(filepath) && !Directory.Exists(filepath)) return "";
                 DateTime dateFile = File.GetCreationTime(filepath);
                 string year = dateFile.Year.ToString();
                 string month = dateFile.Month.ToString();
@@ -1259,10 +1261,11 @@ namespace syvatia
 
 
                 }
-
+                // Already elevated: relaunching elevated would only do the same again.
+                return;
             }
-            // The elevated child passes "--elevated" and stops here, which prevents it relaunching
-            // itself again.
+            // The child passes "--elevated" and stops here even when it did not get elevation, which
+            // prevents it relaunching itself again.
             if (isProcess) return;
             Process p1 = new Process();
             ProcessStartInfo startInfo1 = new ProcessStartInfo();

@@ -176,14 +176,16 @@ namespace syvatia
         /// </summary>
         static void KEEPALIVE()
         {
-            if (!CheckIfSolsaVikRunning())
+            while (true)
             {
-                Environment.Exit(0);
-                return;
-            }
+                if (!CheckIfSolsaVikRunning())
+                {
+                    Environment.Exit(0);
+                    return;
+                }
 
-            Thread.Sleep(10000);
-            KEEPALIVE();
+                Thread.Sleep(10000);
+            }
         }
 
         static void ListenToSTDIN()
@@ -496,7 +498,7 @@ namespace syvatia
                         RESULTS_STDOUT.Add(String.Format("{0} -- {1} -- {2} -- {3}", false, false, mo["Description"], mo["HotFixID"]));
                     }
 
-                    if (RESULTS_STDOUT.Count < 0)
+                    if (RESULTS_STDOUT.Count < 1)
                     {
                         ex = ex1;
                         ex.Data.Add("hasError", "true");
@@ -653,6 +655,7 @@ namespace syvatia
             }
             catch (Exception ex)
             {
+                Environment.ExitCode = 1;
                 LogWriter.Write("unable get user SID: " + ex.Message);
                 SentryClient.LogError(ex);
             }

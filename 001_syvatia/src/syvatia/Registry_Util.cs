@@ -178,7 +178,7 @@ namespace syvatia
             {
                 try
                 {
-                    HKCU.CreateSubKey(path);
+                    HKCU.CreateSubKey(path).Dispose();
 
                     key_ = HKCU.OpenSubKey(path, true);
                     // The string is converted per kind, e.g. "300" with REG_DWORD stores the

@@ -254,6 +254,9 @@ namespace syvatia
                 Program.SentryClient.AddBreadcrum("CHECK", "Firewall must not be enabled", "info");
                 Failed();
             }
+            public_profile?.Dispose();
+            domain_profile?.Dispose();
+            standard_profile?.Dispose();
             HKLM.Dispose();
         }
 

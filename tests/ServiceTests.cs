@@ -39,6 +39,8 @@ namespace tests
         public readonly List<string> FeedRequests = new List<string>();
         /// <summary>The feed's answer to an update check: "&lt;version&gt; &lt;sha512&gt;".</summary>
         public string FeedAnswer;
+        /// <summary>How long the feed waits before it answers, in milliseconds.</summary>
+        public int FeedDelay;
         public readonly byte[] Msi = Encoding.ASCII.GetBytes("stand-in installer");
 
         private readonly List<string[]> events = new List<string[]>();
@@ -141,6 +143,7 @@ namespace tests
                 }
                 string path = context.Request.Url.AbsolutePath;
                 lock (FeedRequests) FeedRequests.Add(path);
+                await Task.Delay(FeedDelay);
                 byte[] body = path.StartsWith("/msi/update/") ? Encoding.ASCII.GetBytes(FeedAnswer)
                     : path.StartsWith("/msi/download/") && path.EndsWith("/latest") ? Msi : null;
                 context.Response.StatusCode = body == null ? 404 : 200;
@@ -323,6 +326,7 @@ namespace tests
         {
             service.FeedAnswer = ServiceFixture.Installed + " 0";
             FieldInfo hours = typeof(AutoUpdater).GetField("updateIntervalHours", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo scheduler = typeof(AutoUpdater).GetField("Scheduler", BindingFlags.NonPublic | BindingFlags.Instance);
             foreach (var (value, interval) in new[] { ("90min", 90), ("12345", 1234) })
             {
                 // A new interval runs a check at once.
@@ -330,6 +334,7 @@ namespace tests
                 service.Send("change-AU-interval:" + value);
                 service.AwaitEvents(mark, 2);
                 Assert.Equal(interval, hours.GetValue(Program.MSIUpdater));
+                Assert.Equal(Math.Min(interval * 3600000d, int.MaxValue), ((System.Timers.Timer)scheduler.GetValue(Program.MSIUpdater)).Interval);
             }
             foreach (string value in new[] { "abc", "0" })
             {
@@ -352,6 +357,30 @@ namespace tests
             Assert.Contains("AUTO_UPDATE:CHECKING,", text);
             Assert.Equal(new[] { "CHECKING", "NO_UPDATE" }, service.AwaitEvents(events, 2).Select(e => e[1]));
             Assert.Matches("^/msi/update/[^/]*/2\\.0\\.0$", Assert.Single(service.FeedRequests.Skip(requests)));
+        }
+
+        [Fact]
+        public void AnUpdateCheckIsNotStartedAgainWhileOneRuns()
+        {
+            service.FeedAnswer = ServiceFixture.Installed + " 0";
+            service.FeedDelay = 2000;
+            try
+            {
+                int mark = service.EventMark, requests = service.FeedRequests.Count;
+                service.Send("force-start-auto-update:");
+                // A new interval arrives while the first check waits on the feed.
+                service.AwaitEvents(mark, 1);
+                service.Send("change-AU-interval:5");
+                Thread.Sleep(300);
+                Assert.Equal(new[] { "CHECKING", "NO_UPDATE" }, service.AwaitEvents(mark, 2).Select(e => e[1]));
+                Thread.Sleep(500);
+                Assert.Equal(2, service.EventMark - mark);
+                Assert.Single(service.FeedRequests.Skip(requests));
+            }
+            finally
+            {
+                service.FeedDelay = 0;
+            }
         }
 
         [Fact]
@@ -423,6 +452,16 @@ namespace tests
         private static JObject FirewallService(JObject state)
         {
             return (JObject)state["wmi"]["root\\cimv2"]["Win32_Service"].First(s => (string)s["Name"] == "mpssvc");
+        }
+
+        private static JObject Wmi(JObject state, string cls)
+        {
+            return (JObject)state["wmi"]["root\\cimv2"][cls][0];
+        }
+
+        private void RegDelete(string path)
+        {
+            service.Machine.Run("python3", Path.Combine(Machine.Stubs, "bin", "winstate.py"), "reg", "delete", "HKLM", path);
         }
 
         private static JObject Alice(JObject state)

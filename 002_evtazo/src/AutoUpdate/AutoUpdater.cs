@@ -52,6 +52,11 @@ namespace evtazo.AutoUpdate
             {
                 this.updateIntervalHours = valHours;
                 LogWriter.Capture($"Setting update interval to every {valHours} mins", "info");
+                if (this.Running)
+                {
+                    this.StopScheduler();
+                    this.StartScheduler();
+                }
 
                 this.StartAUProcess();
             }
@@ -61,11 +66,11 @@ namespace evtazo.AutoUpdate
         {
             if (!this.updateInProgress)
             {
+                this.updateInProgress = true;
                 var result = await CheckForUpdate();
 
                 if (result.updateAvailable) // If an update is available
                 {
-                    this.updateInProgress = true;
                     SendEvent(AUTypes.UPDATE_AVAILABLE);
 
                     var downloadResult = await DownloadMSI(result);

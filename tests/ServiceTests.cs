@@ -259,21 +259,46 @@ namespace tests
         }
 
         [Fact]
-        public void PasswordFixRequiresAPasswordOfTheServicesUser()
+        public void PasswordFixRequiresAPasswordOfTheDesktopUser()
         {
+            // The service runs under its own account; the signed-in user is alice.
             service.Machine.Edit(s => Alice(s)["PasswordRequired"] = false);
-            service.Ask("COMMAND:PSEN", "COMMAND_PASSING:PSEN,The command completed successfully.");
-            Assert.True((bool)Alice(service.Machine.State)["PasswordRequired"]);
-
-            // net's complaint about a user it doesn't know comes back as the failure.
-            Environment.SetEnvironmentVariable("USERNAME", "nobody");
+            string desktopUser = (string)service.Machine.Wmi("Win32_ComputerSystem")["UserName"];
+            Environment.SetEnvironmentVariable("USERNAME", "SYSTEM");
             try
             {
+                service.Ask("COMMAND:PSEN", "COMMAND_PASSING:PSEN,The command completed successfully.");
+                Assert.True((bool)Alice(service.Machine.State)["PasswordRequired"]);
+
+                // With no one signed in, net's complaint about the empty name comes back as the failure.
+                service.Machine.Edit(s => Wmi(s, "Win32_ComputerSystem")["UserName"] = JValue.CreateNull());
                 service.Ask("COMMAND:PSEN", "COMMAND_FAILING:PSEN,The user name could not be found.");
             }
             finally
             {
+                service.Machine.Edit(s => Wmi(s, "Win32_ComputerSystem")["UserName"] = desktopUser);
                 Environment.SetEnvironmentVariable("USERNAME", "alice");
+            }
+        }
+
+        [Fact]
+        public void WakeupPasswordFixWritesTheDomainPolicyOrFails()
+        {
+            const string power = @"SOFTWARE\Policies\Microsoft\Power\PowerSettings";
+            const string wakeup = power + @"\0e796bdb-100d-47d6-a2d5-f7d2daa51f51";
+            service.Machine.Reg("HKLM", wakeup, "ACSettingIndex", "dword", 0);
+            try
+            {
+                service.Ask("COMMAND:PRWC", "COMMAND_PASSING:PRWC,PRWC enabled");
+                Assert.Equal("1", service.Machine.RegGet("HKLM", wakeup, "ACSettingIndex"));
+
+                // A policy on power settings without the wakeup setting's key.
+                RegDelete(wakeup);
+                service.Ask("COMMAND:PRWC", "COMMAND_FAILING:PRWC,Could not enable PRWC");
+            }
+            finally
+            {
+                RegDelete(power);
             }
         }
 
@@ -285,6 +310,30 @@ namespace tests
             service.Machine.Reg("HKLM", au, "AUOptions", "dword", 2);
             service.Ask("COMMAND:AOUE", "COMMAND_PASSING:AOUE,");
             Assert.Equal("4", service.Machine.RegGet("HKLM", au, "AUOptions"));
+        }
+
+        [Fact]
+        public void AutoUpdateFixOnAServerWritesThePolicyWithOrWithoutItsKey()
+        {
+            const string au = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
+            service.Machine.Reg("HKLM", @"SYSTEM\CurrentControlSet\services\wuauserv", "Start", "dword", 2);
+            service.Machine.Edit(s => { Wmi(s, "Win32_OperatingSystem")["ProductType"] = 3; Wmi(s, "Win32_OperatingSystem")["Caption"] = "Microsoft Windows Server 2019 Standard"; });
+            try
+            {
+                // The usual policy key: AUOptions, no NoAutoUpdate.
+                RegDelete(au);
+                service.Machine.Reg("HKLM", au, "AUOptions", "dword", 2);
+                service.Ask("COMMAND:AOUE", "COMMAND_PASSING:AOUE,");
+                Assert.Equal("4", service.Machine.RegGet("HKLM", au, "AUOptions"));
+
+                RegDelete(au);
+                service.Ask("COMMAND:AOUE", "COMMAND_PASSING:AOUE,");
+                Assert.Equal("4", service.Machine.RegGet("HKLM", au, "AUOptions"));
+            }
+            finally
+            {
+                service.Machine.Edit(s => { Wmi(s, "Win32_OperatingSystem")["ProductType"] = 1; Wmi(s, "Win32_OperatingSystem")["Caption"] = "Microsoft Windows 10 Pro"; });
+            }
         }
 
         [Fact]

@@ -165,16 +165,16 @@ namespace evtazo
                         {
                             autoUpdateServer.SetValue(paths["server-override"][1], result, RegistryValueKind.DWord);
                             // Removing NoAutoUpdate stops it from overriding the AUOptions just
-                            // written. DeleteValue throws if the value or key is missing, and that
-                            // is reported as Fail.
-                            autoUpdateServer2012.DeleteValue(paths["server-2016"][1]);
+                            // written; a key without it is left as it is.
+                            autoUpdateServer2012.DeleteValue(paths["server-2016"][1], false);
                         }
                         else
                         {
                             HKLM.CreateSubKey(paths["server-override"][0]);
                             autoUpdateServer = HKLM.OpenSubKey(paths["server-override"][0], true);
                             autoUpdateServer.SetValue(paths["server-override"][1], result, RegistryValueKind.DWord);
-                            autoUpdateServer2012.DeleteValue(paths["server-2016"][1]);
+                            // The key was just created, so it holds no NoAutoUpdate.
+                            autoUpdateServer2012?.DeleteValue(paths["server-2016"][1], false);
                         }
 
                         if (autoUpdateServer != null) autoUpdateServer.Dispose();
@@ -199,7 +199,7 @@ namespace evtazo
                     {
                         if (autoUpdateDomainpre10 == null)
                         {
-                            var GPOUpdateAUOptions = autoUpdateDomain10.GetValue(paths["windows-10-GPO"][1]);
+                            var GPOUpdateAUOptions = autoUpdateDomain10?.GetValue(paths["windows-10-GPO"][1]);
                             if (GPOUpdateAUOptions != null)
                             {
                                 autoUpdateDomain10.SetValue(paths["windows-10-GPO"][1], result, RegistryValueKind.DWord);
@@ -293,10 +293,15 @@ namespace evtazo
                             }
                             else
                             {
-                                HKLM.CreateSubKey(paths["pre-windows10"][0]);
-                                autoUpdatepre10 = HKLM.OpenSubKey(paths["pre-windows10"][0], true);
+                                autoUpdatepre10.Dispose();
+                                autoUpdatepre10 = HKLM.CreateSubKey(paths["pre-windows10"][0]);
                                 autoUpdatepre10.SetValue(paths["pre-windows10"][1], result, RegistryValueKind.DWord);
                             }
+                        }
+                        else
+                        {
+                            autoUpdatepre10 = HKLM.CreateSubKey(paths["pre-windows10"][0]);
+                            autoUpdatepre10.SetValue(paths["pre-windows10"][1], result, RegistryValueKind.DWord);
                         }
 
                         if (autoUpdate != null)
@@ -339,6 +344,8 @@ namespace evtazo
                 {
                     WindowsFirewallService.Start();
                 }
+
+                WindowsFirewallService.Dispose();
             }
 
             string netSHArguments = "NetSh Advfirewall set allprofiles state on";
@@ -373,6 +380,7 @@ namespace evtazo
             // exit.
             proc.WaitForExit();
             if (!failed) Success(commandID, so);
+            proc.Dispose();
         }
 
         public static void PasswordRequiredFromSleep(string commandID)
@@ -403,7 +411,11 @@ namespace evtazo
                 // active scheme.
                 var requirePasswordWakeUpDomainPath = "SOFTWARE\\Policies\\Microsoft\\Power\\PowerSettings\\" + REQUIRE_PASSWORD_ON_WAKEUP_GUID;
                 var requirePasswordOnWakeKey = machine.OpenSubKey(requirePasswordWakeUpDomainPath, true);
-                if (portableComputer)
+                if (requirePasswordOnWakeKey == null)
+                {
+                    Fail(commandID, "Could not enable PRWC");
+                }
+                else if (portableComputer)
                 {
                     // Values are written as DWord 1: AC for mains power, and DC for battery on
                     // portable machines only.
@@ -415,9 +427,13 @@ namespace evtazo
                     requirePasswordOnWakeKey.SetValue("ACSettingIndex", "1", RegistryValueKind.DWord);
                 }
 
-                // This branch sends neither Success nor Fail and does not dispose machine. A
-                // missing key throws on SetValue.
-                if (requirePasswordOnWakeKey != null) requirePasswordOnWakeKey.Dispose();
+                if (requirePasswordOnWakeKey != null)
+                {
+                    Success(commandID, "PRWC enabled");
+                    requirePasswordOnWakeKey.Dispose();
+                }
+
+                machine.Dispose();
             }
             else
             {
@@ -454,9 +470,8 @@ namespace evtazo
         public static void EnablePasswordRequired(string commandID)
         {
             Program.SentryClient.AddBreadcrum("FIX", "Attempting to fix PSEN");
-            // %USERNAME% is expanded by cmd.exe in the service's own context, not that of the
-            // desktop user.
-            string netSHArguments = "NET USER \"%USERNAME%\" /PASSWORDREQ:YES";
+            // The signed-in desktop user; the service's own %USERNAME% is its system account.
+            string netSHArguments = "NET USER \"" + SettingsManager.GetUserName() + "\" /PASSWORDREQ:YES";
             var proc = new Process();
             var procInfo = new ProcessStartInfo();
             procInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -483,6 +498,7 @@ namespace evtazo
 
             proc.WaitForExit();
             if (!failed) Success(commandID, so);
+            proc.Dispose();
         }
     }
 }

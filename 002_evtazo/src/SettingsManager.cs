@@ -104,8 +104,8 @@ namespace evtazo
         {
             try
             {
-                HKLM.CreateSubKey(dest);
-                // CreateSubKey returns a writable key, but that handle is discarded and the key is
+                HKLM.CreateSubKey(dest).Dispose();
+                // CreateSubKey returns a writable key, but that handle is closed and the key is
                 // reopened with write access for the SetValue calls.
                 RegistryKey key = HKLM.OpenSubKey(dest, true);
                 key.SetValue("uuid", data.uuid);
@@ -119,7 +119,7 @@ namespace evtazo
                     // below and logged.
                     key.SetValue("version", data.version);
                 }
-
+                key.Dispose();
 
                 return true;
             }
@@ -146,6 +146,7 @@ namespace evtazo
             var output = process.StandardOutput.ReadToEnd();
 
             process.WaitForExit();
+            process.Dispose();
 
             // wmic prints a "UUID" header before the value; skipping the first four characters
             // drops that header and Trim removes the surrounding line breaks and padding. Output
@@ -170,7 +171,7 @@ namespace evtazo
         {
             var name = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
             var user = (string)name.Get().Cast<ManagementBaseObject>().First()["UserName"];
-            return user.Split(new[] { "\\" }, StringSplitOptions.None)[1];
+            return user?.Split(new[] { "\\" }, StringSplitOptions.None)[1] ?? "";
         }
 
         static private string FromJSONObject()
@@ -263,6 +264,8 @@ namespace evtazo
             string baseURL = dest_key.GetValue("baseURL").ToString();
 
             string device_uuid = crypto_key.GetValue("MachineGuid").ToString();
+            dest_key.Dispose();
+            crypto_key.Dispose();
             string sn_uuid = getProductID();
             string version = getVersion();
             string deviceType = "win32";

@@ -37,7 +37,7 @@ namespace evtazo.Check
             {
                 if (asConsoleApp)
                 {
-                    Console.WriteLine($"${commandID}: Passing. Message:{result.altMessage}");
+                    Console.WriteLine($"{commandID}: Passing. Message:{result.altMessage}");
                 }
                 else
                 {

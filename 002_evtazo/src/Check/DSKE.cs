@@ -37,13 +37,11 @@ namespace evtazo.Check
                 ManagementObjectCollection WMIInstances = WMIClass.GetInstances();
 
 
-                // Every volume overwrites altMessage, so the result reflects the last volume
-                // enumerated. passing, however, stays true once the system drive matched.
+                // A failing volume sets altMessage only while the system drive has not passed.
                 foreach (ManagementObject mgt in WMIInstances)
                 {
-                    // Volumes without a drive letter return null here, and the exception is caught
-                    // as the "unable to detect" result.
-                    string driveLetter = mgt["DriveLetter"].ToString();
+                    // Volumes without a drive letter (recovery, EFI) give null, which matches no drive.
+                    string driveLetter = mgt["DriveLetter"]?.ToString();
                     // ProtectionStatus 1 means protection is on.
                     int protectionStatus = Convert.ToInt32(mgt["ProtectionStatus"].ToString());
 
@@ -52,7 +50,7 @@ namespace evtazo.Check
                         res.passing = true;
                         res.altMessage = "Bitlocker is enabled";
                     }
-                    else
+                    else if (!res.passing)
                     {
                         res.altMessage = "BitLocker is not enabled on this computer";
                     }
@@ -87,6 +85,8 @@ namespace evtazo.Check
             cmd.StartInfo.RedirectStandardError = true;
             cmd.StartInfo.RedirectStandardOutput = true;
             cmd.Start();
+            // Standard error is drained in the background, so a long error output can't block the wait.
+            cmd.BeginErrorReadLine();
 
             // Waiting for exit before reading stdout relies on the Format-List output being small
             // enough to fit in the pipe buffer.
@@ -102,7 +102,7 @@ namespace evtazo.Check
                 {
 
                     string line = split[i].Trim();
-                    if (line.Length > 0)
+                    if (line.Contains(":"))
                     {
                         // Each "Name : Value" line is split on the first and any later colon, so
                         // only the text between the first and second colon is kept as the value.
@@ -110,9 +110,8 @@ namespace evtazo.Check
                         o[split2[0].Trim()] = split2[1].Trim();
                     }
                 }
-                // Throws KeyNotFoundException if the output has no ProtectionStatus line; nothing
-                // in this method catches it.
-                if (o["ProtectionStatus"] == "On")
+                // Output without a ProtectionStatus line counts as not detected.
+                if (o.ContainsKey("ProtectionStatus") && o["ProtectionStatus"] == "On")
                 {
                     res.passing = true;
                     res.altMessage = "Bitlocker is enabled";
@@ -124,6 +123,7 @@ namespace evtazo.Check
 
             }
 
+            cmd.Dispose();
             return res;
         }
 

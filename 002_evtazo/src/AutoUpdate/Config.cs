@@ -29,18 +29,16 @@ namespace evtazo.AutoUpdate
             env = "";
             region = "";
 
-            // The asar config is read before pfiles is fixed for 32-bit systems, so on those
-            // systems it still reads from the ProgramFilesX86 path.
             pfiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
 
             bool Is64 = Environment.Is64BitOperatingSystem;
-
-            var asarConfig = GetConfigFromAsar();
 
             if (!Is64)
             {
                 pfiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             }
+
+            var asarConfig = GetConfigFromAsar();
 
 
             string configCSVPath = pfiles + @"\CyberSmart\config.csv";
@@ -48,10 +46,10 @@ namespace evtazo.AutoUpdate
             if (File.Exists(configCSVPath))
             {
 
-                // Throws IndexOutOfRange if the file has no comma at all. Field 1 is the
-                // environment and field 6 is the region.
+                // A file with no comma at all leaves env empty. Field 1 is the environment and
+                // field 6 is the region.
                 string[] lines = File.ReadAllText(configCSVPath).Split(',');
-                env = lines[1];
+                if (lines.Length > 1) env = lines[1];
 
 
                 if (lines.Length > 6)

@@ -172,8 +172,11 @@ namespace evtazo.AutoUpdate
                                 productGUID = Convert.ToString(items.GetValue(propName));
                             }
                         }
+                        items.Dispose();
                     }
                 }
+                baseKey.Dispose();
+                base_reg.Dispose();
                 return productGUID;
             }
             catch (Exception err)

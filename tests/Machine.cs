@@ -82,7 +82,13 @@ namespace tests
 
         public JObject Wmi(string cls, string name = null)
         {
-            var instances = State["wmi"]["root\\cimv2"][cls];
+            return Wmi(State, cls, name);
+        }
+
+        /// <summary>A WMI instance in the given state: the class's first, or the one with that Name.</summary>
+        public static JObject Wmi(JObject state, string cls, string name = null)
+        {
+            var instances = state["wmi"]["root\\cimv2"][cls];
             return (JObject)(name == null ? instances[0] : instances.First(i => (string)i["Name"] == name));
         }
 
@@ -96,6 +102,12 @@ namespace tests
         public string RegGet(string hive, string path, string name)
         {
             return Run("python3", Path.Combine(Stubs, "bin", "winstate.py"), "reg", "get", hive, path, name).Out.Trim();
+        }
+
+        /// <summary>Deletes a registry key of this machine with all below it.</summary>
+        public void RegDelete(string hive, string path)
+        {
+            Run("python3", Path.Combine(Stubs, "bin", "winstate.py"), "reg", "delete", hive, path);
         }
 
         public Result Syvatia(params string[] args)

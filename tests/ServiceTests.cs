@@ -271,12 +271,12 @@ namespace tests
                 Assert.True((bool)Alice(service.Machine.State)["PasswordRequired"]);
 
                 // With no one signed in, net's complaint about the empty name comes back as the failure.
-                service.Machine.Edit(s => Wmi(s, "Win32_ComputerSystem")["UserName"] = JValue.CreateNull());
+                service.Machine.Edit(s => Machine.Wmi(s, "Win32_ComputerSystem")["UserName"] = JValue.CreateNull());
                 service.Ask("COMMAND:PSEN", "COMMAND_FAILING:PSEN,The user name could not be found.");
             }
             finally
             {
-                service.Machine.Edit(s => Wmi(s, "Win32_ComputerSystem")["UserName"] = desktopUser);
+                service.Machine.Edit(s => Machine.Wmi(s, "Win32_ComputerSystem")["UserName"] = desktopUser);
                 Environment.SetEnvironmentVariable("USERNAME", "alice");
             }
         }
@@ -293,12 +293,12 @@ namespace tests
                 Assert.Equal("1", service.Machine.RegGet("HKLM", wakeup, "ACSettingIndex"));
 
                 // A policy on power settings without the wakeup setting's key.
-                RegDelete(wakeup);
+                service.Machine.RegDelete("HKLM", wakeup);
                 service.Ask("COMMAND:PRWC", "COMMAND_FAILING:PRWC,Could not enable PRWC");
             }
             finally
             {
-                RegDelete(power);
+                service.Machine.RegDelete("HKLM", power);
             }
         }
 
@@ -317,22 +317,22 @@ namespace tests
         {
             const string au = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
             service.Machine.Reg("HKLM", @"SYSTEM\CurrentControlSet\services\wuauserv", "Start", "dword", 2);
-            service.Machine.Edit(s => { Wmi(s, "Win32_OperatingSystem")["ProductType"] = 3; Wmi(s, "Win32_OperatingSystem")["Caption"] = "Microsoft Windows Server 2019 Standard"; });
+            service.Machine.Edit(s => { Machine.Wmi(s, "Win32_OperatingSystem")["ProductType"] = 3; Machine.Wmi(s, "Win32_OperatingSystem")["Caption"] = "Microsoft Windows Server 2019 Standard"; });
             try
             {
                 // The usual policy key: AUOptions, no NoAutoUpdate.
-                RegDelete(au);
+                service.Machine.RegDelete("HKLM", au);
                 service.Machine.Reg("HKLM", au, "AUOptions", "dword", 2);
                 service.Ask("COMMAND:AOUE", "COMMAND_PASSING:AOUE,");
                 Assert.Equal("4", service.Machine.RegGet("HKLM", au, "AUOptions"));
 
-                RegDelete(au);
+                service.Machine.RegDelete("HKLM", au);
                 service.Ask("COMMAND:AOUE", "COMMAND_PASSING:AOUE,");
                 Assert.Equal("4", service.Machine.RegGet("HKLM", au, "AUOptions"));
             }
             finally
             {
-                service.Machine.Edit(s => { Wmi(s, "Win32_OperatingSystem")["ProductType"] = 1; Wmi(s, "Win32_OperatingSystem")["Caption"] = "Microsoft Windows 10 Pro"; });
+                service.Machine.Edit(s => { Machine.Wmi(s, "Win32_OperatingSystem")["ProductType"] = 1; Machine.Wmi(s, "Win32_OperatingSystem")["Caption"] = "Microsoft Windows 10 Pro"; });
             }
         }
 
@@ -500,17 +500,7 @@ namespace tests
 
         private static JObject FirewallService(JObject state)
         {
-            return (JObject)state["wmi"]["root\\cimv2"]["Win32_Service"].First(s => (string)s["Name"] == "mpssvc");
-        }
-
-        private static JObject Wmi(JObject state, string cls)
-        {
-            return (JObject)state["wmi"]["root\\cimv2"][cls][0];
-        }
-
-        private void RegDelete(string path)
-        {
-            service.Machine.Run("python3", Path.Combine(Machine.Stubs, "bin", "winstate.py"), "reg", "delete", "HKLM", path);
+            return Machine.Wmi(state, "Win32_Service", "mpssvc");
         }
 
         private static JObject Alice(JObject state)

@@ -141,11 +141,9 @@ namespace evtazo.AutoUpdate
             LogWriter.Capture("Getting election app version", "info");
 
             string asarPath = pfiles + @"\CyberSmart\resources\app.asar";
-            // The variable names are crossed: versionRegex matches Region and regionRegex matches
-            // Version. The uses below follow that crossing, so the fields are filled correctly.
-            Regex versionRegex = new Regex(@"\s\*\sRegion=(\w+)");
+            Regex regionRegex = new Regex(@"\s\*\sRegion=(\w+)");
             Regex buildRegex = new Regex(@"\s\*\sBuild=(\w+)");
-            Regex regionRegex = new Regex(@"\s\*\sVersion=(\d+\.\d+\.\d+)");
+            Regex versionRegex = new Regex(@"\s\*\sVersion=(\d+\.\d+\.\d+)");
             Regex envRegex = new Regex(@"\s\*\sEnvironment=(\w+)");
             // Reading stops at this marker line so that the rest of the large archive is not
             // scanned.
@@ -162,8 +160,8 @@ namespace evtazo.AutoUpdate
                 string line;
                 while ((line = sr.ReadLine()) != null)
                 {
-                    var versionMatch = regionRegex.Match(line);
-                    var regionMatch = versionRegex.Match(line);
+                    var versionMatch = versionRegex.Match(line);
+                    var regionMatch = regionRegex.Match(line);
                     var buildMatch = buildRegex.Match(line);
                     var envMatch = envRegex.Match(line);
                     var dummyMatch = dummyRegex.Match(line);

@@ -160,13 +160,13 @@ namespace evtazo
                     else
                     {
                         RegistryKey autoUpdateServer = HKLM.OpenSubKey(paths["server-override"][0], true);
-                        RegistryKey autoUpdateServer2012 = HKLM.OpenSubKey(paths["server-2016"][0], true);
+                        RegistryKey autoUpdateServer2016 = HKLM.OpenSubKey(paths["server-2016"][0], true);
                         if (autoUpdateServer != null)
                         {
                             autoUpdateServer.SetValue(paths["server-override"][1], result, RegistryValueKind.DWord);
                             // Removing NoAutoUpdate stops it from overriding the AUOptions just
                             // written; a key without it is left as it is.
-                            autoUpdateServer2012.DeleteValue(paths["server-2016"][1], false);
+                            autoUpdateServer2016.DeleteValue(paths["server-2016"][1], false);
                         }
                         else
                         {
@@ -174,12 +174,12 @@ namespace evtazo
                             autoUpdateServer = HKLM.OpenSubKey(paths["server-override"][0], true);
                             autoUpdateServer.SetValue(paths["server-override"][1], result, RegistryValueKind.DWord);
                             // The key was just created, so it holds no NoAutoUpdate.
-                            autoUpdateServer2012?.DeleteValue(paths["server-2016"][1], false);
+                            autoUpdateServer2016?.DeleteValue(paths["server-2016"][1], false);
                         }
 
                         if (autoUpdateServer != null) autoUpdateServer.Dispose();
 
-                        if (autoUpdateServer2012 != null) autoUpdateServer2012.Dispose();
+                        if (autoUpdateServer2016 != null) autoUpdateServer2016.Dispose();
                     }
                 }
                 else if (ServiceConfig.isDomainComputer)
@@ -388,7 +388,7 @@ namespace evtazo
             Program.SentryClient.AddBreadcrum("FIX", "Attempting to fix PRWC");
             var portableComputer = ComputerConfig.Query.GetComputerType() == "portable";
             var currentPowerScheme = Util.getCurrentPowerScheme();
-            var domainJoined = Util.doesComputerHavePowerSettingsGPO();
+            var hasPowerSettingsGPO = Util.doesComputerHavePowerSettingsGPO();
 
             // Length is never below zero, so this branch never runs. An empty scheme instead
             // yields a path that likely fails to open.
@@ -405,7 +405,7 @@ namespace evtazo
             else
                 machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
 
-            if (domainJoined)
+            if (hasPowerSettingsGPO)
             {
                 // Under domain policy, the policy key under the GUID is written instead of the
                 // active scheme.
@@ -471,12 +471,12 @@ namespace evtazo
         {
             Program.SentryClient.AddBreadcrum("FIX", "Attempting to fix PSEN");
             // The signed-in desktop user; the service's own %USERNAME% is its system account.
-            string netSHArguments = "NET USER \"" + SettingsManager.GetUserName() + "\" /PASSWORDREQ:YES";
+            string netUserArguments = "NET USER \"" + SettingsManager.GetUserName() + "\" /PASSWORDREQ:YES";
             var proc = new Process();
             var procInfo = new ProcessStartInfo();
             procInfo.WindowStyle = ProcessWindowStyle.Hidden;
             procInfo.FileName = "cmd.exe";
-            procInfo.Arguments = "/C " + netSHArguments;
+            procInfo.Arguments = "/C " + netUserArguments;
             proc.StartInfo = procInfo;
             proc.StartInfo.UseShellExecute = false;
             proc.StartInfo.RedirectStandardError = true;

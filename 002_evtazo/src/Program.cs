@@ -114,10 +114,10 @@ namespace evtazo
                         // a parsed interval never exceeds 9999. Input with no leading digit is
                         // ignored and the interval stays unchanged.
                         var check = new System.Text.RegularExpressions.Regex(@"^(\d{1,4})");
-                        var regx = check.Match(value);
-                        if (regx.Success)
+                        var match = check.Match(value);
+                        if (match.Success)
                         {
-                            int newInterval = Convert.ToInt32(regx.Groups[0].Value);
+                            int newInterval = Convert.ToInt32(match.Groups[0].Value);
                             LogWriter.Capture(string.Format("setting interval {0}", newInterval), "info");
                             MSIUpdater.SetUpdateInterval(newInterval);
                         }

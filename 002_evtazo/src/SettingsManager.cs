@@ -162,15 +162,15 @@ namespace evtazo
         }
         public static string getVersion()
         {
-            var name = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
-            ManagementObject queryObj = name.Get().Cast<ManagementObject>().FirstOrDefault();
+            var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+            ManagementObject queryObj = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
             return queryObj.Properties["Version"].Value.ToString();
         }
 
         public static string GetUserName()
         {
-            var name = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
-            var user = (string)name.Get().Cast<ManagementBaseObject>().First()["UserName"];
+            var searcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
+            var user = (string)searcher.Get().Cast<ManagementBaseObject>().First()["UserName"];
             return user?.Split(new[] { "\\" }, StringSplitOptions.None)[1] ?? "";
         }
 

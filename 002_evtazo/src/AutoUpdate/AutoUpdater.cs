@@ -179,10 +179,10 @@ namespace evtazo.AutoUpdate
         public void StartScheduler()
         {
             double checkInterval = Math.Min(updateIntervalHours * 60d * 60 * 1000, int.MaxValue);
-            var now = DateTime.Now;
-            now = now.AddMilliseconds(checkInterval);
+            var nextTrigger = DateTime.Now;
+            nextTrigger = nextTrigger.AddMilliseconds(checkInterval);
 
-            LogWriter.Capture($"Next AU trigger will be at {now.ToUniversalTime()}", "info");
+            LogWriter.Capture($"Next AU trigger will be at {nextTrigger.ToUniversalTime()}", "info");
             Running = true;
             this.Scheduler = new System.Timers.Timer(checkInterval);
             this.Scheduler.Elapsed += (source, e) => this.StartAUProcess();

@@ -48,14 +48,14 @@ namespace evtazo.AutoUpdate
 
                 // A file with no comma at all leaves env empty. Field 1 is the environment and
                 // field 6 is the region.
-                string[] lines = File.ReadAllText(configCSVPath).Split(',');
-                if (lines.Length > 1) env = lines[1];
+                string[] fields = File.ReadAllText(configCSVPath).Split(',');
+                if (fields.Length > 1) env = fields[1];
 
 
-                if (lines.Length > 6)
+                if (fields.Length > 6)
                 {
                     // normal path
-                    region = lines[6].ToLowerInvariant().Trim();
+                    region = fields[6].ToLowerInvariant().Trim();
 
                     // A valid region is exactly two word characters, such as "eu"; anything else
                     // could point updates at a host that does not exist.

@@ -19,8 +19,8 @@ namespace evtazo.AutoUpdate
         /// This is the number of retries after the first try, so three attempts in total, 2 seconds
         /// apart.
         /// </summary>
-        static int maxNetworkAttempts = 2;
-        static int retryTimeout = 2000;
+        static int maxNetworkRetries = 2;
+        static int retryDelay = 2000;
         /// <summary>
         /// The long timeout allows for large installer downloads. It applies to every request,
         /// because the client is shared.
@@ -38,7 +38,7 @@ namespace evtazo.AutoUpdate
             // non-2xx responses are retried as well, while timeouts and cancellations are not.
             var response = await Policy
              .Handle<HttpRequestException>()
-             .WaitAndRetryAsync(maxNetworkAttempts, i => TimeSpan.FromMilliseconds(retryTimeout))
+             .WaitAndRetryAsync(maxNetworkRetries, i => TimeSpan.FromMilliseconds(retryDelay))
              .ExecuteAsync(async () =>
              {
                  // A new request message is built on each attempt, because a message cannot be

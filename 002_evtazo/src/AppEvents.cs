@@ -10,7 +10,7 @@ namespace evtazo
     {
         public delegate void AppEventHandler(bool s);
 
-        public delegate void ElectronEventHandler(string s, string f, string e);
+        public delegate void ElectronEventHandler(string eventName, string eventMsg, string errorMsg);
 
         public event AppEventHandler OnAppRestarted;
 

@@ -30,12 +30,12 @@ namespace evtazo
             foreach (var parameter in CLIArgs)
             {
                 // Arguments without '=' are skipped. Text after a second '=' is lost because only
-                // c[1] is kept, so "a=b=c" stores "b".
+                // parts[1] is kept, so "a=b=c" stores "b".
                 if (!parameter.Contains('=')) continue;
 
-                var c = parameter.Split('=');
-                var name = c[0];
-                var value = c[1];
+                var parts = parameter.Split('=');
+                var name = parts[0];
+                var value = parts[1];
                 if (AvailCommands.Contains(name))
                 {
                     LogWriter.Debug("CLI config: " + name + ":" + value);

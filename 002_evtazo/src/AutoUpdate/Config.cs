@@ -147,7 +147,7 @@ namespace evtazo.AutoUpdate
             Regex envRegex = new Regex(@"\s\*\sEnvironment=(\w+)");
             // Reading stops at this marker line so that the rest of the large archive is not
             // scanned.
-            Regex dummyRegex = new Regex(@"\s\*\sThis file, application");
+            Regex endMarkerRegex = new Regex(@"\s\*\sThis file, application");
 
             if (!File.Exists(asarPath))
             {
@@ -164,9 +164,9 @@ namespace evtazo.AutoUpdate
                     var regionMatch = regionRegex.Match(line);
                     var buildMatch = buildRegex.Match(line);
                     var envMatch = envRegex.Match(line);
-                    var dummyMatch = dummyRegex.Match(line);
+                    var endMarkerMatch = endMarkerRegex.Match(line);
                     
-                    if (dummyMatch.Success)
+                    if (endMarkerMatch.Success)
                     {
                         //done
                         break;

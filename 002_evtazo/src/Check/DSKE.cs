@@ -38,12 +38,12 @@ namespace evtazo.Check
 
 
                 // A failing volume sets altMessage only while the system drive has not passed.
-                foreach (ManagementObject mgt in WMIInstances)
+                foreach (ManagementObject volume in WMIInstances)
                 {
                     // Volumes without a drive letter (recovery, EFI) give null, which matches no drive.
-                    string driveLetter = mgt["DriveLetter"]?.ToString();
+                    string driveLetter = volume["DriveLetter"]?.ToString();
                     // ProtectionStatus 1 means protection is on.
-                    int protectionStatus = Convert.ToInt32(mgt["ProtectionStatus"].ToString());
+                    int protectionStatus = Convert.ToInt32(volume["ProtectionStatus"].ToString());
 
                     if (driveLetter == primaryDrive && protectionStatus == 1)
                     {
@@ -96,7 +96,7 @@ namespace evtazo.Check
             if (cmd.ExitCode == 0 && stdOutput.Length > 0)
             {
                 string[] split = stdOutput.Split(new char[] { '\n' });
-                Dictionary<string, string> o = new Dictionary<string, string>();
+                Dictionary<string, string> properties = new Dictionary<string, string>();
 
                 for (int i = 0; i < split.Length; i++)
                 {
@@ -107,11 +107,11 @@ namespace evtazo.Check
                         // Each "Name : Value" line is split on the first and any later colon, so
                         // only the text between the first and second colon is kept as the value.
                         string[] split2 = line.Split(new char[] { ':' });
-                        o[split2[0].Trim()] = split2[1].Trim();
+                        properties[split2[0].Trim()] = split2[1].Trim();
                     }
                 }
                 // Output without a ProtectionStatus line counts as not detected.
-                if (o.ContainsKey("ProtectionStatus") && o["ProtectionStatus"] == "On")
+                if (properties.ContainsKey("ProtectionStatus") && properties["ProtectionStatus"] == "On")
                 {
                     res.passing = true;
                     res.altMessage = "Bitlocker is enabled";
@@ -134,8 +134,8 @@ namespace evtazo.Check
         /// </summary>
         public CheckResult Execute()
         {
-            CheckResult r1 = CheckViaWMI();
-            if (r1.passing) return r1;
+            CheckResult wmiResult = CheckViaWMI();
+            if (wmiResult.passing) return wmiResult;
 
             return CheckViaPowershell();
         }

@@ -27,11 +27,10 @@ namespace evtazo
             currentUser = new User();
             AppLog.Source = "SolsaVik Service";
             WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
-            WellKnownSidType localSystemRole = WellKnownSidType.LocalSystemSid;
             SecurityIdentifier EvaluatingSID = new SecurityIdentifier(currentIdentity.User.ToString());
             // Refuses to start unless the process token is LocalSystem; clearing isRelease skips
             // this check so the service can run under a normal user.
-            if (!EvaluatingSID.IsWellKnown(localSystemRole) && isRelease)
+            if (!EvaluatingSID.IsWellKnown(WellKnownSidType.LocalSystemSid) && isRelease)
             {
                 Exception e = new Exception("Unable to start service due to process starting as a non-system account");
                 e.Data.Add("User", currentIdentity);
@@ -49,7 +48,7 @@ namespace evtazo
                 return;
             }
 
-            var createShortCut = new ElectronApp();
+            new ElectronApp();
             new Fix();
             IPC = new IPCServer();
             MSIUpdater = new AutoUpdater(forceUpdate: false);

@@ -297,9 +297,7 @@ namespace evtazo.AutoUpdate
 
             Request.AddHeader("expectedChecksum", checkForUpdateRequest.expectedChecksum);
             Request.AddHeader("currentAppVersion", checkForUpdateRequest.installedVersion);
-            var downloadResult = await Request.Download(checkForUpdateRequest.downloadURL, checkForUpdateRequest.targetMSILocation, HTTPCancelToken.Token);
-
-            return downloadResult;
+            return await Request.Download(checkForUpdateRequest.downloadURL, checkForUpdateRequest.targetMSILocation, HTTPCancelToken.Token);
         }
 
         static void OnError(string msg, string stackTrace = "")

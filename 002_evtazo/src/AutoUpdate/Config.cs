@@ -31,9 +31,7 @@ namespace evtazo.AutoUpdate
 
             pfiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
 
-            bool Is64 = Environment.Is64BitOperatingSystem;
-
-            if (!Is64)
+            if (!Environment.Is64BitOperatingSystem)
             {
                 pfiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             }
@@ -117,8 +115,7 @@ namespace evtazo.AutoUpdate
             {
                 try
                 {
-                    var parsedVersion = Version.Parse(registryVersion);
-                    actualVersion = parsedVersion.ToString();
+                    actualVersion = Version.Parse(registryVersion).ToString();
                 } catch (Exception e)
                 {
                     LogWriter.Capture("Unable to validate version from registry", "warn", e);

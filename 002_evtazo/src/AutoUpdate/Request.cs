@@ -36,7 +36,7 @@ namespace evtazo.AutoUpdate
         {
             // Only HttpRequestException is retried. EnsureSuccessStatusCode throws that type, so
             // non-2xx responses are retried as well, while timeouts and cancellations are not.
-            var response = await Policy
+            return await Policy
              .Handle<HttpRequestException>()
              .WaitAndRetryAsync(maxNetworkRetries, i => TimeSpan.FromMilliseconds(retryDelay))
              .ExecuteAsync(async () =>
@@ -47,8 +47,6 @@ namespace evtazo.AutoUpdate
                  res.EnsureSuccessStatusCode();
                  return res;
              });
-
-            return response;
         }
 
         public async static Task<AURequest> Get(string url, CancellationToken cancellationToken)

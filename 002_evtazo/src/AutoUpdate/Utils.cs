@@ -55,9 +55,7 @@ namespace evtazo.AutoUpdate
         private static bool IsMSI(string fpath)
         {
             var regex = new Regex(@"\.msi$", RegexOptions.IgnoreCase);
-            var m = regex.Match(fpath);
-
-            if (m.Success)
+            if (regex.Match(fpath).Success)
             {
                 return true;
             }
@@ -105,7 +103,7 @@ namespace evtazo.AutoUpdate
 
         public static async Task<bool> ValidateFile(string targetMSIFile, string expectedHash)
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
               if(IsFileLocked(targetMSIFile)) {
                 LogWriter.Capture(@"Target MSI file  """ + targetMSIFile + @""" is locked and/or inaccessable", "error");
@@ -133,8 +131,6 @@ namespace evtazo.AutoUpdate
                   }
               }
             });
-
-            return result;
         }
 
         public static string GetSolsaVikInstallerProp(string propName)

@@ -92,7 +92,6 @@ namespace evtazo.Check
             // enough to fit in the pipe buffer.
             cmd.WaitForExit();
             string stdOutput = cmd.StandardOutput.ReadToEnd();
-            var errorReader = cmd.StandardOutput;
             if (cmd.ExitCode == 0 && stdOutput.Length > 0)
             {
                 string[] split = stdOutput.Split(new char[] { '\n' });

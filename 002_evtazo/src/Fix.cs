@@ -6,6 +6,7 @@ using System.Reflection;
 using System.ServiceProcess;
 using Microsoft.Win32;
 using SolsaVik.Shared;
+using evtazo.models;
 
 namespace evtazo
 {
@@ -70,12 +71,12 @@ namespace evtazo
 
         private static void Success(string commandID, string result)
         {
-            Program.IPC.SendEvent("COMMAND_PASSING", commandID + "," + result);
+            Program.IPC.SendEvent(KnownEvents.COMMAND_PASSING, commandID + "," + result);
         }
 
         private static void Fail(string commandID, string result)
         {
-            Program.IPC.SendEvent("COMMAND_FAILING", commandID + "," + result);
+            Program.IPC.SendEvent(KnownEvents.COMMAND_FAILING, commandID + "," + result);
         }
 
         /// <summary>
@@ -99,7 +100,7 @@ namespace evtazo
             else
             {
                 Program.SentryClient.AddBreadcrum("MAIN", "command does not exist");
-                Program.IPC.SendEvent("COMMAND_FAILING", commandID + ",command does not exist");
+                Program.IPC.SendEvent(KnownEvents.COMMAND_FAILING, commandID + ",command does not exist");
             }
 
             GC.Collect();

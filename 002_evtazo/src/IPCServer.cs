@@ -1,6 +1,7 @@
 using System;
 using Pipe;
 using SolsaVik.Shared;
+using evtazo.models;
 
 namespace evtazo
 {
@@ -102,24 +103,24 @@ namespace evtazo
             // Names are matched case-sensitively, and unknown names are silently ignored.
             switch (eventName)
             {
-                case "COMMAND":
+                case KnownEvents.COMMAND:
                 {
                     SanitizeCommand command = new SanitizeCommand(cmdName);
                     HandleCommandResponse(command);
                     break;
                 }
                     
-                case "enable-auto-update":
+                case KnownEvents.ENABLE_AU:
                     Program.StartAutoUpdate(false);
                     break;
-                case "disable-auto-update":
+                case KnownEvents.DISABLE_AU:
                     Program.DisableAutoUpdate();
                     break;
-                case "change-AU-interval":
+                case KnownEvents.CHANGE_AU_INTERVAL:
                     // The argument part carries the new interval value.
                     Program.ModifyAU("update-interval", cmdName);
                     break;
-                case "force-start-auto-update":
+                case KnownEvents.FORCE_START_UPDATE_PROCESS:
                     Program.StartAutoUpdate(true);
                     break;
             }
@@ -140,7 +141,7 @@ namespace evtazo
             }
             else
             {
-                SendEvent("COMMAND_FAILING", command.CommandID +",command does not exist");
+                SendEvent(KnownEvents.COMMAND_FAILING, command.CommandID +",command does not exist");
             }
         }
 

@@ -8,6 +8,7 @@ using SolsaVik.Shared;
 using System.Timers;
 using System.Security.Cryptography;
 using System.Net;
+using evtazo.models;
 
 namespace evtazo.AutoUpdate
 {
@@ -43,7 +44,7 @@ namespace evtazo.AutoUpdate
         static void SendEvent(string eventType, string error = "")
         {
             currentStatus = eventType;
-            Program.AppEvents.ElectronIPC("AUTO_UPDATE", eventType, error);
+            Program.AppEvents.ElectronIPC(KnownEvents.AUTO_UPDATE, eventType, error);
         }
 
         public void SetUpdateInterval(int valHours)
@@ -195,7 +196,7 @@ namespace evtazo.AutoUpdate
         {
             if (updateInProgress)
             {
-                Program.AppEvents.ElectronIPC("AUTO_UPDATE", currentStatus, "");
+                Program.AppEvents.ElectronIPC(KnownEvents.AUTO_UPDATE, currentStatus, "");
                 LogWriter.Capture("Tried to restart AU process. Update is already in progress", "info");
             }
             else

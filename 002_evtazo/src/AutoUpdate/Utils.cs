@@ -8,6 +8,7 @@ using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using evtazo;
+using evtazo.models;
 using SolsaVik.Shared;
 
 namespace evtazo.AutoUpdate
@@ -125,7 +126,7 @@ namespace evtazo.AutoUpdate
                           var expectedHashSliced = expectedHash.Substring(0, 8);
                           var gotHashSliced = currentFileShasum.Substring(0, 8);
                           var msg = @"Hashes did not match. Expected: """ + expectedHashSliced + @""", Got: """ + gotHashSliced + @"""";
-                          Program.AppEvents.ElectronIPC("AUTO_UPDATE", AUTypes.ERROR, msg);
+                          Program.AppEvents.ElectronIPC(KnownEvents.AUTO_UPDATE, AUTypes.ERROR, msg);
                           return false;
                       }
                   }

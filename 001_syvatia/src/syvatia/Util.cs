@@ -422,7 +422,7 @@ namespace syvatia
                 string[] s = new string[2] { string.Empty, string.Empty };
                 // GetOwner fills the array with user name then domain; a return value of 0 means
                 // success, and only the user name in s[0] is returned.
-                int returnVal = Convert.ToInt32(obj.InvokeMethod("GetOwner", (object[])s));
+                int returnVal = Convert.ToInt32(obj.InvokeMethod("GetOwner", s));
 
                 if (returnVal == 0)
                 {

@@ -1071,8 +1071,7 @@ namespace syvatia
             string cUpdater = Assembly.GetExecutingAssembly().Location;
 
             //Copy the SolsaVik Uninstaller EXE into the user's temp dir (this is the only folder we've got permissions to interact with)
-            var SolsaVikuninstaller = uninstallerEXE;
-            var proxy = System.IO.Path.GetTempPath() + @"\" + SolsaVikuninstaller;
+            var proxy = System.IO.Path.GetTempPath() + @"\" + uninstallerEXE;
             LogWriter.Write("Attempting to copy/paste EXE for uninstalation");
             try
             {

@@ -90,8 +90,6 @@ namespace syvatia
             }
             catch (Exception e)
             {
-                var errorType = e.GetType();
-          
                 apiResponse.error = e.Message;
 
                 Console.WriteLine(JsonConvert.SerializeObject(apiResponse));

@@ -566,9 +566,9 @@ namespace syvatia
                 item.Open(OpenFlags.ReadOnly);
 
 
-                foreach (X509Certificate2 enumerator in item.Certificates)
+                foreach (X509Certificate2 certificate in item.Certificates)
                 {
-                    list.Add(makePEMString(enumerator));
+                    list.Add(makePEMString(certificate));
                 }
             }
 
@@ -633,10 +633,10 @@ namespace syvatia
             p.StartInfo.RedirectStandardOutput = true;
             p.Start();
 
-            StreamReader stdOut = p.StandardError;
+            StreamReader stdErr = p.StandardError;
 
             string stdOutput = p.StandardOutput.ReadToEnd();
-            string stdErrOutput = stdOut.ReadToEnd();
+            string stdErrOutput = stdErr.ReadToEnd();
 
             p.WaitForExit();
 
@@ -1068,15 +1068,15 @@ namespace syvatia
 
             // The running assembly is copied out to the temp directory so the copy can delete the
             // install folders while this executable is no longer running from them.
-            string cUpdater = Assembly.GetExecutingAssembly().Location;
+            string currentLocation = Assembly.GetExecutingAssembly().Location;
 
             //Copy the SolsaVik Uninstaller EXE into the user's temp dir (this is the only folder we've got permissions to interact with)
             var proxy = System.IO.Path.GetTempPath() + @"\" + uninstallerEXE;
             LogWriter.Write("Attempting to copy/paste EXE for uninstalation");
             try
             {
-                File.Copy(cUpdater, proxy, true);
-                Console.WriteLine(cUpdater);
+                File.Copy(currentLocation, proxy, true);
+                Console.WriteLine(currentLocation);
                 Console.WriteLine(proxy);
                 //Spawn Background Process
                 Process p = new Process();
@@ -1111,7 +1111,7 @@ namespace syvatia
         {
             //Do a preliminary check to see if Windows Defender is the active provider
             bool is64 = Environment.Is64BitOperatingSystem;
-            bool _isRunning = false;
+            bool monitoringValueExists = false;
             bool isEnabled = false;
             RegistryKey AntiVirus;
             if (is64)
@@ -1132,9 +1132,9 @@ namespace syvatia
                 {
                     if (name == "DisableRealtimeMonitoring")
                     {
-                        // The name _isRunning here only records that the DisableRealtimeMonitoring
-                        // value exists.
-                        _isRunning = true; // Real-Time Protection settings keys exists. Set boolean for next phase
+                        // Records only that the DisableRealtimeMonitoring value exists; whether
+                        // monitoring is on is read next.
+                        monitoringValueExists = true; // Real-Time Protection settings keys exists. Set boolean for next phase
                         if (winDefRegisry.GetValue(name).ToString() == "0")
                         {
                             isEnabled = true; // Real-Time Protection is on when the value of DisableRealtimeMonitoring is 0
@@ -1160,7 +1160,7 @@ namespace syvatia
                 {
                     // Defender passes when its service runs and either real-time monitoring is on
                     // or the policy value is absent.
-                    if (isEnabled || !_isRunning) return "1";
+                    if (isEnabled || !monitoringValueExists) return "1";
 
                 }
             }

@@ -375,7 +375,7 @@ namespace syvatia
                 if (productKey != null && name.Length > 0)
                 {
                     string bundleCachePath = Program.convertProductPropValue(productKey.GetValue("BundleCachePath"));
-                    string installSource = Program.convertProductPropValue(productKey.GetValue("InstallSource")); ;
+                    string installSource = Program.convertProductPropValue(productKey.GetValue("InstallSource"));
                     string installDate = convertProductPropValue(productKey.GetValue("InstallDate"));
                     string productLine = "";
 

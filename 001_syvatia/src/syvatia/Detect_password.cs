@@ -303,8 +303,8 @@ namespace syvatia
 
 
         /// <summary>
-        /// Parses "net accounts" output by fixed line position: line 3 for the lockout threshold
-        /// and line 5 for the minimum length. Output with fewer lines throws
+        /// Parses "net accounts" output by fixed line position: line 3 for the minimum length
+        /// and line 5 for the lockout threshold. Output with fewer lines throws
         /// IndexOutOfRangeException, and that exception leaves Check.
         /// </summary>
         private static void GetAccountPolicyInfo()
@@ -337,38 +337,38 @@ namespace syvatia
             {
                 output = output.Trim();
 
-                int LOCK_OUT_THRESHOLD_LINE = 3;
-                int MIN_CHAR_LENGTH_LINE = 5;
+                int MIN_CHAR_LENGTH_LINE = 3;
+                int LOCK_OUT_THRESHOLD_LINE = 5;
 
                 string[] output_arr = output.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                string minLengthLine = output_arr[MIN_CHAR_LENGTH_LINE];
                 string thresholdLine = output_arr[LOCK_OUT_THRESHOLD_LINE];
-                string minlenthLine = output_arr[MIN_CHAR_LENGTH_LINE];
 
-                string[] thresholLine_parts = thresholdLine.Split(new string[] { ":" }, StringSplitOptions.None);
-                string[] minChars_parts = minlenthLine.Split(new string[] { ":" }, StringSplitOptions.None);
+                string[] minLengthLine_parts = minLengthLine.Split(new string[] { ":" }, StringSplitOptions.None);
+                string[] thresholdLine_parts = thresholdLine.Split(new string[] { ":" }, StringSplitOptions.None);
 
                 Regex regex = new Regex(@"\d+", RegexOptions.IgnoreCase);
-                // The minimum length is taken from the first digit run, so text with no digits
-                // leaves it at 0.
-                Match match = regex.Match(minChars_parts[1].Trim());
-                int MIN_PW_LEN = 0;
+                // The lockout threshold is taken from the first digit run, so text with no digits
+                // ("Never") leaves it at 0.
+                Match match = regex.Match(thresholdLine_parts[1].Trim());
+                int THRESHOLD_COUNTER_VALUE = 0;
                 if (match.Success)
                 {
-                    MIN_PW_LEN = Int32.Parse(match.ToString());
+                    THRESHOLD_COUNTER_VALUE = Int32.Parse(match.ToString());
                 }
                 
                 // Int32.Parse throws FormatException when the value after the colon is not a plain
                 // number.
-                int THRESHOLD_COUNTER_VALUE = Int32.Parse(thresholLine_parts[1].Trim());
+                int MIN_PW_LEN = Int32.Parse(minLengthLine_parts[1].Trim());
                 
-                if (MIN_PW_LEN > 0)
+                if (THRESHOLD_COUNTER_VALUE > 0)
                 {
-                    THRESHOLD_COUNTER = MIN_PW_LEN;
+                    THRESHOLD_COUNTER = THRESHOLD_COUNTER_VALUE;
                 }
 
-                if(THRESHOLD_COUNTER_VALUE > 0)
+                if(MIN_PW_LEN > 0)
                 {
-                    MIN_PW_LENGTH = THRESHOLD_COUNTER_VALUE;
+                    MIN_PW_LENGTH = MIN_PW_LEN;
                 }
                 
             }

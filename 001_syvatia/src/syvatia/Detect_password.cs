@@ -537,11 +537,11 @@ namespace syvatia
                 // Limits the WMI query to 5 seconds.
                 searcher.Options.Timeout = new TimeSpan(0, 0, 5);
 
-                foreach (ManagementObject envVar in searcher.Get())
+                foreach (ManagementObject account in searcher.Get())
                 {
-                    if (envVar["Name"] as string == Environment.UserName)
+                    if (account["Name"] as string == Environment.UserName)
                     {
-                        return (Boolean)envVar["PasswordRequired"];
+                        return (Boolean)account["PasswordRequired"];
                     }
                 }
 
@@ -682,14 +682,14 @@ namespace syvatia
         /// </summary>
         private static bool CheckIfIPCShareExists()
         {
-            string scriptLocation = @"/C net use";
+            string netArgs = @"/C net use";
             string computerName = Environment.GetEnvironmentVariable("computername");
             Process process = new Process();
 
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
             startInfo.FileName = "cmd.exe";
-            startInfo.Arguments = scriptLocation;
+            startInfo.Arguments = netArgs;
             startInfo.CreateNoWindow = true;
             process.EnableRaisingEvents = true;
             process.StartInfo = startInfo;

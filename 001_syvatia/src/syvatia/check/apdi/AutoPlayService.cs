@@ -74,10 +74,10 @@ namespace syvatia.check.apdi
                 }
 
                 // User policy (second priority)
-                string local = GetAutoPlayCUPolicyValue();
-                if (local != null)
+                string userPolicy = GetAutoPlayCUPolicyValue();
+                if (userPolicy != null)
                 {
-                    int intConfig = int.Parse(local);
+                    int intConfig = int.Parse(userPolicy);
                     if (intConfig >= (int)Program.RegistryPath.autoplay.user_config_policy.value)
                     {
                         return true;

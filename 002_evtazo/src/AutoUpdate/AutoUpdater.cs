@@ -180,8 +180,7 @@ namespace evtazo.AutoUpdate
         public void StartScheduler()
         {
             double checkInterval = Math.Min(updateIntervalHours * 60d * 60 * 1000, int.MaxValue);
-            var nextTrigger = DateTime.Now;
-            nextTrigger = nextTrigger.AddMilliseconds(checkInterval);
+            var nextTrigger = DateTime.Now.AddMilliseconds(checkInterval);
 
             LogWriter.Capture($"Next AU trigger will be at {nextTrigger.ToUniversalTime()}", "info");
             Running = true;
